@@ -1,0 +1,10 @@
+using BellaVia.Common;
+
+namespace BellaVia.DomainAccess
+{
+	public class BlockingResult
+	{
+		public AccessListResult Result { get; set; }
+		public string Reason { get; set; }
+	}
+}
