@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using BellaVia.Common;
 using BellaVia.Net;
-using BellaVia.Common.WPF;
 
 namespace EvviTia
 {

@@ -1,5 +1,4 @@
 using BellaVia.Common;
-using BellaVia.Commands;
 using System.Timers;
 
 namespace RalnotoService

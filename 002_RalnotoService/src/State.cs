@@ -354,7 +354,7 @@ namespace RalnotoService
                     new XElement("QueriesAnsweredTotal", queriesAnsweredTotal),
                     new XElement("QueriesAnsweredFromCacheTotal", queriesAnsweredFromCacheTotal),
                     new XElement("QueriesBlockedTotal", queriesBlockedTotal),
-                    new XElement("TimeSaved", 1 + (int)timeSaved.TotalSeconds),
+                    new XElement("TimeSaved", (int)timeSaved.TotalSeconds),
                     new XElement("MinimumLogLevel", (int)minimumLogLevel),
                     new XElement("ProtectionEnabled", protectionEnabled),
                     new XElement("FirstRunAccepted", firstRunAccepted),

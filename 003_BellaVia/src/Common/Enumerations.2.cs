@@ -13,7 +13,8 @@ namespace BellaVia.Common
     public enum RuleEncodingType
     { 
         SearchString = 0,
-        Hash
+        Hash,
+        Search = SearchString
     }
 
     public enum UpdateTrack
@@ -26,7 +27,11 @@ namespace BellaVia.Common
     {
         Disabled = 0,
         WaitingForNetwork,
-        Operational
+        Operational,
+        Running = Operational,
+        ShouldBeOn = WaitingForNetwork,
+        Off = Disabled,
+        Suspended = Disabled
     }
 
     public enum LogLevel
@@ -34,6 +39,7 @@ namespace BellaVia.Common
         /// <summary>
         /// Levels rise with severity, so a threshold compare keeps this order and these values.
         /// </summary>
-        TRACE = 0, DEBUG = 1, INFO = 2, WARN = 3, ERROR = 4, FATAL = 5
+        TRACE = 0, DEBUG = 1, INFO = 2, WARN = 3, ERROR = 4, FATAL = 5,
+        Trace = TRACE, Debug = DEBUG, Info = INFO, Information = INFO, Warning = WARN, Error = ERROR, Fatal = FATAL
     }
 }

@@ -7,7 +7,9 @@ namespace BellaVia.Common
     {
         NotListed = 0,
         Exempt = 1,
-        Blocked = 2
+        Blocked = 2,
+        BlockFound = Blocked,
+        BlockFoundAndExempted = Exempt
     }
 
     public enum IpVersion
@@ -29,7 +31,12 @@ namespace BellaVia.Common
         /// </summary>
         High = 4,
         Moderate = 5,
-        Low = 6
+        Low = 6,
+        OFF = Disabled,
+        DynamicBlockingDisabled = Disabled,
+        DynamicBlockingHigh = High,
+        DynamicBlockingModerate = Moderate,
+        DynamicBlockingLow = Low
     }
 
     public class LookupResult

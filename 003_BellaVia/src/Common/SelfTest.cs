@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
-using BellaVia.DomainFiltering;
-using BellaVia.Net.Dns.Protocol;
 
 namespace BellaVia.Common {
 	public class SelfTest {
