@@ -60,7 +60,9 @@ namespace Ralnoto.Tests
             myList.SaveList();
             DomainAccessManager manager = new DomainAccessManager(DynamicBlockerSensitivityThreshold.Disabled);
             manager.LoadAccessLists(new List<AccessListInfo> { Constants.MY_LIST });
-            DnsServerWrapper wrapper = new DnsServerWrapper(manager, new List<IPAddress> { TestEnvironment.Upstream }, 100, 2, 1, 8, 5, 2000);
+            DnsServerWrapper wrapper = new DnsServerWrapper(manager, new List<IPAddress> { TestEnvironment.Upstream }, 100, 2, 1, 8, 1, 2000);
+            bool excessFailures = false;
+            wrapper.ExcessFailedQueriesEvent += () => excessFailures = true;
             Assert.True(wrapper.StartServer());
             try
             {
@@ -98,6 +100,11 @@ namespace Ralnoto.Tests
                 wrapper.SetUpstreamResolvers(new List<IPAddress> { TestEnvironment.Silent });
                 Assert.Equal(ReturnCode.ServerFailure, client.Resolve("mail.allowed.test", RecordType.A, RecordClass.INet).ReturnCode);
                 Assert.Equal(1, wrapper.FailedConsecutiveQueries);
+                // More failures in a row than allowed ask for new resolvers.
+                client.Resolve("mail.allowed.test", RecordType.A, RecordClass.INet);
+                Assert.False(excessFailures);
+                client.Resolve("mail.allowed.test", RecordType.A, RecordClass.INet);
+                Assert.True(excessFailures);
                 Assert.Contains(wrapper.GetLookupResults(), i => i.DomainName == "www.malware.test" && i.Blocked);
             }
             finally

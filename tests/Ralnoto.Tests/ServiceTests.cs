@@ -115,6 +115,26 @@ namespace Ralnoto.Tests
         }
 
         [Fact]
+        public void MaintenanceUpdatesDueLists()
+        {
+            TestEnvironment.Reset();
+            TestEnvironment.WriteSettings(new XElement("NextCheckUpdates", 0));
+
+            RalnotoServiceController controller = new RalnotoServiceController();
+            try
+            {
+                controller.DoMaintenance(300);
+
+                Assert.True(controller.GetNextCheckUpdates() > DateTime.Now.AddDays(4));
+                Assert.True(File.Exists(AccessList.GetListPath("01-001")));
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+        }
+
+        [Fact]
         public void ManagerOperationsChangeAndSaveSettings()
         {
             TestEnvironment.Reset();

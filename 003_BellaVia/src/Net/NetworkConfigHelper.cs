@@ -95,10 +95,10 @@ namespace BellaVia.Net
                     Logger.Log(LogLevel.WARN, "NetworkConfigHelper", "GetRecursiveDNSServers", "Could not read the DNS servers of the interfaces. Error: " + ex.ToString());
                 }
             }
-            candidates.AddRange(defaultServers);
+            candidates = candidates.Concat(defaultServers).Distinct().ToList();
 
-            List<IPAddress> servers = candidates.Distinct().Where(i => IsOperationalDNSServer(i, 1, timeout)).ToList();
-            Logger.Log(LogLevel.DEBUG, "NetworkConfigHelper", "GetRecursiveDNSServers", "Operational recursive DNS servers: " + string.Join(", ", servers) + ". Candidates: " + string.Join(", ", candidates.Distinct()));
+            List<IPAddress> servers = candidates.Where(i => IsOperationalDNSServer(i, 1, timeout)).ToList();
+            Logger.Log(LogLevel.DEBUG, "NetworkConfigHelper", "GetRecursiveDNSServers", "Operational recursive DNS servers: " + string.Join(", ", servers) + ". Candidates: " + string.Join(", ", candidates));
             return servers;
         }
 

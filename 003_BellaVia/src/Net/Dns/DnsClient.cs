@@ -64,9 +64,7 @@ namespace BellaVia.Net.Dns
                         DnsMessage response;
                         try
                         {
-                            byte[] data = new byte[received];
-                            Array.Copy(buffer, data, received);
-                            response = DnsMessage.Parse(data);
+                            response = DnsMessage.Parse(buffer, received);
                         }
                         catch (FormatException)
                         {

@@ -32,6 +32,16 @@ namespace BellaVia.Net.Dns
         public List<DnsRecord> AdditionalRecords { get; private set; }
 
         /// <summary>
+        /// Reads a message from the first length bytes of a receive buffer.
+        /// </summary>
+        public static DnsMessage Parse(byte[] buffer, int length)
+        {
+            byte[] data = new byte[length];
+            Array.Copy(buffer, data, length);
+            return Parse(data);
+        }
+
+        /// <summary>
         /// Reads a message; throws FormatException when the data is not a whole message.
         /// </summary>
         public static DnsMessage Parse(byte[] data)

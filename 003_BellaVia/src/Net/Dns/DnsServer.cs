@@ -206,9 +206,7 @@ namespace BellaVia.Net.Dns
             DnsMessage query;
             try
             {
-                byte[] data = new byte[length];
-                Array.Copy(buffer, data, length);
-                query = DnsMessage.Parse(data);
+                query = DnsMessage.Parse(buffer, length);
             }
             catch (FormatException)
             {
