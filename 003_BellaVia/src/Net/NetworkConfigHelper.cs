@@ -83,7 +83,7 @@ namespace BellaVia.Net
             {
                 try
                 {
-                    foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces().Where(IsInterfaceOperational))
+                    foreach (NetworkInterface ni in operationalInterfaces())
                     {
                         // A loopback server is this service itself, once the adapter is
                         // redirected.
@@ -157,7 +157,7 @@ namespace BellaVia.Net
             int changed = 0;
             try
             {
-                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces().Where(IsInterfaceOperational))
+                foreach (NetworkInterface ni in operationalInterfaces())
                 {
                     if (overwrittenInterfaces.ContainsKey(ni.Name))
                     {
@@ -230,7 +230,7 @@ namespace BellaVia.Net
             waiting[NetworkInterfaceComponent.IPv6] = new List<NetworkInterface>();
             try
             {
-                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces().Where(IsInterfaceOperational))
+                foreach (NetworkInterface ni in operationalInterfaces())
                 {
                     foreach (NetworkInterfaceComponent component in waiting.Keys)
                     {
@@ -257,7 +257,7 @@ namespace BellaVia.Net
             {
                 // The adapters are read anew, since a NetworkInterface holds the state it was read
                 // with.
-                List<NetworkInterface> current = NetworkInterface.GetAllNetworkInterfaces().Where(IsInterfaceOperational).ToList();
+                List<NetworkInterface> current = operationalInterfaces().ToList();
                 return waitingInterfaces.Any(item => item.Value.Any(waitingInterface =>
                     current.Any(i => i.Id == waitingInterface.Id && hasOwnDnsServer(i, item.Key))));
             }
@@ -266,6 +266,11 @@ namespace BellaVia.Net
                 Logger.Log(LogLevel.WARN, "NetworkConfigHelper", "IsWaitingInterfaceNowWithDNS", "Could not read the interfaces. Error: " + ex.ToString());
                 return false;
             }
+        }
+
+        private static IEnumerable<NetworkInterface> operationalInterfaces()
+        {
+            return NetworkInterface.GetAllNetworkInterfaces().Where(IsInterfaceOperational);
         }
 
         private static bool hasOwnDnsServer(NetworkInterface ni, NetworkInterfaceComponent component)
