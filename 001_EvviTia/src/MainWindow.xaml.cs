@@ -33,7 +33,7 @@ namespace EvviTia
             BellaVia.Common.Logger.InitLogger("EvviTia",
                                                    1024,
                                                    1,
-                                                   BellaVia.Common.LogLevel.Information);
+                                                   BellaVia.Common.LogLevel.INFO);
             // Get Ralnoto Service via IPC
             this.windowsService = new ServiceController("Ralnoto");
             this.ralnotoService = new BellaVia.IPC.IPCClientController();
@@ -57,8 +57,8 @@ namespace EvviTia
             // Wait for ralnoto Service initialization
             Task.Factory.StartNew(() =>
             {
-                // This whole task runs on a worker thread; only the dialog block below is
-                // marshalled to the UI.
+                // This whole task runs on a worker thread; the dialog and the window calls below
+                // are marshalled to the UI.
                 if (windowsService != null && windowsService.Status == ServiceControllerStatus.Running)
                 {
                     // Polls the service once a second, up to 20 times, so the window waits roughly
@@ -103,16 +103,19 @@ namespace EvviTia
                                 else
                                 {
                                     // Never accepted first run!
-                                    Close();
+                                    this.Dispatcher.Invoke(new Action(delegate() { Close(); }));
                                 }
                             }
                             else
                             {
-                                MessageBox.Show(this,
-                                    "Please run EvviTia as System Administrator and configure Ralnoto for the first time.",
-                                    "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Warning);
-                                // Show nothing!
-                                Close();
+                                this.Dispatcher.Invoke(new Action(delegate()
+                                {
+                                    MessageBox.Show(this,
+                                        "Please run EvviTia as System Administrator and configure Ralnoto for the first time.",
+                                        "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                    // Show nothing!
+                                    Close();
+                                }));
                             }
                         }
                     }
@@ -164,7 +167,7 @@ namespace EvviTia
             }
             catch (Exception exception)
             {
-                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Error, this, "updateGUI", "Error while updating GUI. Error: " + exception.ToString());
+                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this, "updateGUI", "Error while updating GUI. Error: " + exception.ToString());
             }
         }
 
@@ -474,7 +477,7 @@ namespace EvviTia
             // as unchanged.
             cmdSettingsCancel.IsEnabled = false;
 
-            BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Debug, this, "loadSettingsInGUI", "Loaded settings in GUI.");
+            BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.DEBUG, this, "loadSettingsInGUI", "Loaded settings in GUI.");
         }
 
         private void cmdHelp_Click(object sender, RoutedEventArgs e)
@@ -663,7 +666,7 @@ namespace EvviTia
             // The log is flushed only when the window really closes.
             if (!e.Cancel)
             {
-                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Debug, this, "frmMainWindow_Closing", 
+                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.DEBUG, this, "frmMainWindow_Closing", 
                                                 "EvviTia is now closing.");
                 BellaVia.Common.Logger.FlushLog();
             }
@@ -768,7 +771,7 @@ namespace EvviTia
 
         private void cmdSettingsApply_Click(object sender, RoutedEventArgs e)
         {
-            BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Debug, this, "cmdSettingsApply_Click", "Requested to apply settings.");
+            BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.DEBUG, this, "cmdSettingsApply_Click", "Requested to apply settings.");
             try
             {
                 // Disable auto-update and lock apply button
@@ -845,7 +848,7 @@ namespace EvviTia
                     cmdSettingsApply.Cursor = System.Windows.Input.Cursors.Arrow;
                     pgbLoading.Visibility = Visibility.Hidden;
                     pgbLoading.IsIndeterminate = false;
-                    BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Debug, this, "cmdSettingsApply_Click",
+                    BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.DEBUG, this, "cmdSettingsApply_Click",
                                                     "Successfully applied settings.");
                 }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.FromCurrentSynchronizationContext());
             }
@@ -853,7 +856,7 @@ namespace EvviTia
             {
                 // Only failures raised before the task starts are caught here. An exception inside
                 // the task faults it, and the continuation above still runs.
-                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Error, this, "cmdSettingsApply_Click",
+                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this, "cmdSettingsApply_Click",
                                                 "Error while applying settings. Error: " + exception.ToString());
             }
         }
@@ -1221,7 +1224,7 @@ namespace EvviTia
                     // the file, the second at the destination directory.
                     if (BellaVia.Common.GenericMethods.WriteApplicationState(saveFileDialog.FileName))
                     {
-                        BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Information, this,
+                        BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.INFO, this,
                                                         "mnuExportDiagnosticsFile_Click", "Successfully exported diagnostics file to " 
                                                         + saveFileDialog.FileName + ".");
                         MessageBox.Show("Successfully exported diagnostics file to " + saveFileDialog.FileName,
@@ -1230,7 +1233,7 @@ namespace EvviTia
                     }
                     else
                     {
-                        BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Error, this,
+                        BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this,
                                 "mnuExportDiagnosticsFile_Click", "Error while exporting diagnostics file to " + saveFileDialog.FileName + ".");
                         MessageBox.Show("Unable to export diagnostics file. Make sure you have write privileges for the file '" + 
                                         saveFileDialog.FileName + "'.",
@@ -1240,7 +1243,7 @@ namespace EvviTia
                 }
                 catch (Exception exception)
                 {
-                    BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Error, this,
+                    BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this,
                             "mnuExportDiagnosticsFile_Click", "Error while exporting diagnostics file to " + saveFileDialog.FileName + ". Error: " +
                             exception.ToString());
                     MessageBox.Show("Unable to export diagnostics file. Make sure you have write privileges in the destination directory.",

@@ -21,19 +21,19 @@ namespace EvviTia
 
         /// <summary>
         /// The list box is bound before the port check. If port 53 is taken, the error is shown and
-        /// the window is closed so the wizard does not go on.
+        /// the window is closed once it has loaded, so the wizard does not go on.
         /// </summary>
         public frmFirstRun(IPCClientController ralnotoService)
         {
             InitializeComponent();
             this.ralnotoService = ralnotoService;
             lstSettingsDomainLists.ItemsSource = ralnotoService.GetAccessListSettings();
-            Logger.Log(LogLevel.Trace,this,"frmFirstRun","Start First Run procedure before actually starting Ralnoto Service.");
+            Logger.Log(LogLevel.TRACE,this,"frmFirstRun","Start First Run procedure before actually starting Ralnoto Service.");
             if (NetworkConfigHelper.IsDnsPortAvailable() == false)
             {
-                Logger.Log(LogLevel.Error,this,"frmFirstRun","Could not start First Run procedure, because other service is using DNS server port on local host.");
+                Logger.Log(LogLevel.ERROR,this,"frmFirstRun","Could not start First Run procedure, because other service is using DNS server port on local host.");
                 System.Windows.MessageBox.Show("It appears another application is using the DNS port (TCP or UDP 53) on your computer. You may be running a DNS server. Ralnoto needs to use this port to function properly. Please make sure port 53 is available and try to start Ralnoto again.", "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Hand);
-                this.Close();
+                this.Loaded += delegate { this.Close(); };
             }
         }
 
@@ -60,7 +60,7 @@ namespace EvviTia
                 // on tab 1.
                 if (chkEnableRalnoto.IsChecked == false)
                 {
-                    Logger.Log(LogLevel.Info,this,"cmdNext_Click","User unchecked setting to have Ralnoto process all domain lookup requests.");
+                    Logger.Log(LogLevel.INFO,this,"cmdNext_Click","User unchecked setting to have Ralnoto process all domain lookup requests.");
                     System.Windows.MessageBox.Show("It is required to have Ralnoto automatically process all your domain lookup requests in order for Ralnoto to function.", "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
                 else
@@ -175,6 +175,15 @@ namespace EvviTia
 
         private void mnuViewHelp_Click(object sender, RoutedEventArgs e)
         {
+            GenericMethods.GotoProductHelpWebsite();
+        }
+
+        private void cmdStatsWhatsThis_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            System.Windows.MessageBox.Show("Ralnoto protects you by blocking requests for domains you consider unwanted. " +
+                            "Check all the domain lists you like Ralnoto to block for you." +
+                            "Click 'My custom rules' to modify all your blocking rules.",
+                            "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void mnuAbout_Click(object sender, RoutedEventArgs e)

@@ -35,7 +35,7 @@ namespace RalnotoService
             {
                 keeperTimerNetWatch.Start();
                 keeperTimerMaintenance.Start();
-                Logger.Log(LogLevel.Debug, this, "Start", "Keeper started.");
+                Logger.Log(LogLevel.DEBUG, this, "Start", "Keeper started.");
             }
         }
 
@@ -45,7 +45,7 @@ namespace RalnotoService
             {
                 keeperTimerNetWatch.Stop();
                 keeperTimerMaintenance.Stop();
-                Logger.Log(LogLevel.Debug, this, "Stop", "Keeper stopped.");
+                Logger.Log(LogLevel.DEBUG, this, "Stop", "Keeper stopped.");
             }
         }
 
@@ -61,7 +61,7 @@ namespace RalnotoService
             }
             catch (System.Exception ex)
             {
-                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.Error, this, "maintenanceTimedEvent", "Error while executing maintenance. Error: " + ex.ToString());
+                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this, "maintenanceTimedEvent", "Error while executing maintenance. Error: " + ex.ToString());
             }
         }
 

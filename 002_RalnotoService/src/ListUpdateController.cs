@@ -52,7 +52,7 @@ namespace RalnotoService
             {
                 // A failed download deletes the partial file so the next load fails and the list
                 // is fetched again on the next update; a failure to delete is ignored.
-                Logger.Log(LogLevel.Error, "ListUpdateController", "downloadFile", "Download failed, removing local file. Localpath=" + localPath + ". Error: " + ex.ToString());
+                Logger.Log(LogLevel.ERROR, "ListUpdateController", "downloadFile", "Download failed, removing local file. Localpath=" + localPath + ". Error: " + ex.ToString());
                 try
                 {
                     FileInfo file = new FileInfo(localPath);
@@ -83,7 +83,7 @@ namespace RalnotoService
             ListUpdateResult result = new ListUpdateResult();
             try
             {
-                Logger.Log(LogLevel.Info, "ListUpdateController", "Update", "Starting update of lists. ProfessionalLicenseInstalled=" + LicControl.IsValidLicenseInstalled().ToString());
+                Logger.Log(LogLevel.INFO, "ListUpdateController", "Update", "Starting update of lists. ProfessionalLicenseInstalled=" + LicControl.IsValidLicenseInstalled().ToString());
                 Directory.CreateDirectory(Constants.LISTS_DIR);
 
                 MyWebClient client = new MyWebClient();
@@ -99,7 +99,7 @@ namespace RalnotoService
                     bool.Parse(i.Element("DefaultEnabled").Value),
                     int.Parse(i.Element("Version").Value))).ToList();
 
-                Logger.Log(LogLevel.Debug, "ListUpdateController", "Update", "Downloaded index file with " + listIndexFile.Count + " list references.");
+                Logger.Log(LogLevel.DEBUG, "ListUpdateController", "Update", "Downloaded index file with " + listIndexFile.Count + " list references.");
                 if(listIndexFile.Count > 0)
                 {
                     // Settings are matched by ListID: a list the user already has keeps its stored
@@ -117,7 +117,7 @@ namespace RalnotoService
                         // kept.
                         if (!loaded || list.Version < info.Version)
                         {
-                            Logger.Log(LogLevel.Debug, "ListUpdateController", "Update", "Downloading " + list.ListID + ". LocalVersion: " + list.Version + " RemoteVersion: " + info.Version);
+                            Logger.Log(LogLevel.DEBUG, "ListUpdateController", "Update", "Downloading " + list.ListID + ". LocalVersion: " + list.Version + " RemoteVersion: " + info.Version);
                             String url = getListURL(list.ListID);
                             downloadFile(url, AccessList.GetListPath(list.ListID));
                         }
@@ -131,11 +131,11 @@ namespace RalnotoService
                 // fallback of 5, so an index without it gives the next update five days from now.
                 result.NextUpdateAfter = DateTime.Now.AddDays(GenericMethods.GetIntFromXML(index, "NextUpdateDelayDays", 1, 365, 5));
                 result.NewAccessListSettings = listIndexFile;
-                Logger.Log(LogLevel.Info, "ListUpdateController", "Update", "Updating lists finished. Next update after " + result.NextUpdateAfter.ToString());
+                Logger.Log(LogLevel.INFO, "ListUpdateController", "Update", "Updating lists finished. Next update after " + result.NextUpdateAfter.ToString());
             }
             catch (Exception ex)
             {
-                Logger.Log(LogLevel.Error, "ListUpdateController", "Update", "Updating lists failed. Error: " + ex.ToString());
+                Logger.Log(LogLevel.ERROR, "ListUpdateController", "Update", "Updating lists failed. Error: " + ex.ToString());
                 result.UpdateSuccess = false;
             }
             return result;

@@ -64,7 +64,7 @@ namespace RalnotoService
 
             //start logger
             Logger.InitLogger("RalnotoService", State.MaxLogFileSizeKB, State.MaxLogBufferLines, State.MinimumLogLevel);
-            Logger.Log(LogLevel.Info, this, "RalnotoServiceController", "Starting Ralnoto. SystemToken=" + SystemToken.GetCurrentSystemToken() + " ProfessionalLicenseInstalled=" + LicControl.IsValidLicenseInstalled());
+            Logger.Log(LogLevel.INFO, this, "RalnotoServiceController", "Starting Ralnoto. SystemToken=" + SystemToken.GetCurrentSystemToken() + " ProfessionalLicenseInstalled=" + LicControl.IsValidLicenseInstalled());
 
             GenericMethods.LogBinaryIntegrityHashes();
 
@@ -80,9 +80,9 @@ namespace RalnotoService
             {
                 Task.Factory.StartNew(() =>
                 {
-                    Logger.Log(LogLevel.Info, this, "RalnotoServiceController", "First run detected. Downloading domain lists in background...");
+                    Logger.Log(LogLevel.INFO, this, "RalnotoServiceController", "First run detected. Downloading domain lists in background...");
                     UpdateLists(false);
-                    Logger.Log(LogLevel.Info, this, "RalnotoServiceController", "First run detected. Downloading domain lists completed.");
+                    Logger.Log(LogLevel.INFO, this, "RalnotoServiceController", "First run detected. Downloading domain lists completed.");
                 });
             }
             else
@@ -136,7 +136,7 @@ namespace RalnotoService
 
             if (!SystemToken.HasValidSystemToken())
             {
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "No system token found. Creating new one.");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "No system token found. Creating new one.");
                 SystemToken.RegisterSystemToken(); //must be done to let the user access the assigned features
             }
         }
@@ -162,13 +162,13 @@ namespace RalnotoService
                 if (State.FirstRunAccepted)
                 {
                     dnsServer.StartServer();
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "DNS server started.");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "DNS server started.");
                 }
                 else
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "DNS server not started, because Manager has not run for the first time.");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "DNS server not started, because Manager has not run for the first time.");
             }
             else
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "DNS server not started. DNS server is already active, or port 53 is already in use by other process.");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "DNS server not started. DNS server is already active, or port 53 is already in use by other process.");
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -179,10 +179,10 @@ namespace RalnotoService
             if (dnsServer.IsServerActive() && !NetworkConfigHelper.IsInterceptionActive)
             {
                 dnsServer.StopServer();
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "DNS server stopped.");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "DNS server stopped.");
             }
             else
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "DNS server not stopped. DNS server was not active or still in use by some interfaces. IsInterceptionActive: " + NetworkConfigHelper.IsInterceptionActive + ".");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "DNS server not stopped. DNS server was not active or still in use by some interfaces. IsInterceptionActive: " + NetworkConfigHelper.IsInterceptionActive + ".");
         }
         #endregion DNS functions
 
@@ -201,11 +201,11 @@ namespace RalnotoService
                     // needless flushes.
                     if (interfacesRestored > 0)
                         NetworkConfigHelper.FlushWindowsDNSCache();
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Intercepting on " + interfacesRestored + " (more) interfaces.");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Intercepting on " + interfacesRestored + " (more) interfaces.");
                 }
             }
             else
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Interception config was not altered. dnsServerActive=" + dnsServer.IsServerActive() + " hasUpstreamResolver=" + dnsServer.HasUpstreamResolver() + " overwrittenInterfaces=" + NetworkConfigHelper.OverwrittenInterfaces().Count + " upstreamResolvers=" + string.Join(", ", upstreamResolvers));
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Interception config was not altered. dnsServerActive=" + dnsServer.IsServerActive() + " hasUpstreamResolver=" + dnsServer.HasUpstreamResolver() + " overwrittenInterfaces=" + NetworkConfigHelper.OverwrittenInterfaces().Count + " upstreamResolvers=" + string.Join(", ", upstreamResolvers));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -217,7 +217,7 @@ namespace RalnotoService
                 if (NetworkConfigHelper.RestoreOriginalDnsServerSettings())
                 {
                     NetworkConfigHelper.FlushWindowsDNSCache();
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Interception stopped.");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Interception stopped.");
                 }
             }
         }
@@ -228,7 +228,7 @@ namespace RalnotoService
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void RestartInterception()
         {
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Getting new upstream resolvers.");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Getting new upstream resolvers.");
             disableInterception();
 
             // Restored adapter settings need time to take effect; reading resolvers earlier could
@@ -250,10 +250,10 @@ namespace RalnotoService
                 // DNS.
                 Thread.Sleep(2000);
                 interfacesWaitingForNetworkAfterInterception = NetworkConfigHelper.GetInterfacesWaitingForNetwork();
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Enabled interception. " + interfacesWaitingForNetworkAfterInterception.Sum(i => i.Value.Count) + " Interface IPv4 + IPv6 stacks are still waiting for DNS config from network.");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Enabled interception. " + interfacesWaitingForNetworkAfterInterception.Sum(i => i.Value.Count) + " Interface IPv4 + IPv6 stacks are still waiting for DNS config from network.");
             }
             else
-                Logger.Log(LogLevel.Warning, this, MethodBase.GetCurrentMethod().Name, "Did not re-enable interception, because no upstream resolvers were found.");
+                Logger.Log(LogLevel.WARN, this, MethodBase.GetCurrentMethod().Name, "Did not re-enable interception, because no upstream resolvers were found.");
         }
 
         #region events
@@ -264,7 +264,7 @@ namespace RalnotoService
         public void networkConfigChangedCallback(object sender, EventArgs e)
         {
             //due to broadcast flood avoiding, new resolvers are not gained automatically, upon this event
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "New resolvers requested by network event: " + e.ToString());
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "New resolvers requested by network event: " + e.ToString());
 
             eventRequestsNewResolvers();
         }
@@ -275,7 +275,7 @@ namespace RalnotoService
             if (!newResolversRequested) //if request state changes; preventing repeated log messages
             {
                 newResolversRequested = true;
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "New resolvers requested.");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "New resolvers requested.");
                 keeper.SetNetWatchHighFrequency();
             }
         }
@@ -295,7 +295,7 @@ namespace RalnotoService
                     || newResolversRequested                                        //new resolvers has been requested by an event
                     || NetworkConfigHelper.IsWaitingInterfaceNowWithDNS(interfacesWaitingForNetworkAfterInterception)) //a now active interface came with broken DNS config, so new resolvers must be got, e.g. VPN adapter occured and got DNS config set to 10.0.0.1
                 {
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Restarting interception. GetOperationalState=" + GetOperationalState() + " newResolversRequested=" + newResolversRequested + " IsWaitingInterfaceNowWithDNS=" + NetworkConfigHelper.IsWaitingInterfaceNowWithDNS(interfacesWaitingForNetworkAfterInterception));
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Restarting interception. GetOperationalState=" + GetOperationalState() + " newResolversRequested=" + newResolversRequested + " IsWaitingInterfaceNowWithDNS=" + NetworkConfigHelper.IsWaitingInterfaceNowWithDNS(interfacesWaitingForNetworkAfterInterception));
 
                     // The keeper is stopped during the restart so it does not call in while
                     // adapters are being switched.
@@ -312,13 +312,13 @@ namespace RalnotoService
                 // when not enabled, disable the service if it was enabled
                 if (NetworkConfigHelper.IsInterceptionActive)
                 {
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Disabling Ralnoto.");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Disabling Ralnoto.");
 
                     keeper.Stop();
                     disableInterception();
                     keeper.SetNetWatchNormalFrequency();
 
-                    Logger.Log(LogLevel.Info, this, MethodBase.GetCurrentMethod().Name, "Ralnoto disabled.");
+                    Logger.Log(LogLevel.INFO, this, MethodBase.GetCurrentMethod().Name, "Ralnoto disabled.");
                 }
 
                 // The keeper also runs while protection is off, so maintenance continues.
@@ -344,12 +344,12 @@ namespace RalnotoService
             if (GetOperationalState() == OperationalState.Running)
                 dnsServer.DoMaintenance(intervalSeconds);
 
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Maintenance executed. Component Status: IPCServerActive=" + ipcServerController.IsActive() + " IsDnsServerActive=" + dnsServer.IsServerActive() + " IsInterceptionActive=" + NetworkConfigHelper.IsInterceptionActive + " HasUpstreamResolver=" + dnsServer.HasUpstreamResolver());
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Maintenance executed. Component Status: IPCServerActive=" + ipcServerController.IsActive() + " IsDnsServerActive=" + dnsServer.IsServerActive() + " IsInterceptionActive=" + NetworkConfigHelper.IsInterceptionActive + " HasUpstreamResolver=" + dnsServer.HasUpstreamResolver());
         }
 
         public void Terminate()
         {
-            Logger.Log(LogLevel.Info, this, MethodBase.GetCurrentMethod().Name, "Ralnoto termination started.");
+            Logger.Log(LogLevel.INFO, this, MethodBase.GetCurrentMethod().Name, "Ralnoto termination started.");
 
             keeper.Stop();
 
@@ -379,7 +379,7 @@ namespace RalnotoService
             //save settings
             State.SaveSettings();
 
-            Logger.Log(LogLevel.Info, this, MethodBase.GetCurrentMethod().Name, "Ralnoto termination finished.");
+            Logger.Log(LogLevel.INFO, this, MethodBase.GetCurrentMethod().Name, "Ralnoto termination finished.");
             Logger.FlushLog();
 
             //allow IPC Server termination, if not already terminated
@@ -394,7 +394,7 @@ namespace RalnotoService
         public void SetFirstRunAccepted(Boolean value)
         {
             State.FirstRunAccepted = value;
-            Logger.Log(LogLevel.Info, this, MethodBase.GetCurrentMethod().Name, "Changed FirstRunAccepted to '" + value + "'");
+            Logger.Log(LogLevel.INFO, this, MethodBase.GetCurrentMethod().Name, "Changed FirstRunAccepted to '" + value + "'");
         }
 
         public bool GetProtectionEnabled()
@@ -405,7 +405,7 @@ namespace RalnotoService
         public void SetProtectionEnabled(bool value)
         {
             State.ProtectionEnabled = value;
-            Logger.Log(LogLevel.Info, this, MethodBase.GetCurrentMethod().Name, "Changed ProtectionEnabled to '" + value + "'");
+            Logger.Log(LogLevel.INFO, this, MethodBase.GetCurrentMethod().Name, "Changed ProtectionEnabled to '" + value + "'");
         }
 
         public DateTime GetNextCheckUpdates()
@@ -430,7 +430,7 @@ namespace RalnotoService
             {
                 State.AccessListSettings = value;
                 foreach (AccessListInfo ali in value)
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Changed list settings of " + ali.ListID + " to '" + ali.Enabled + "'");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Changed list settings of " + ali.ListID + " to '" + ali.Enabled + "'");
             }
         }
 
@@ -444,7 +444,7 @@ namespace RalnotoService
             if (value != null)
             {
                 State.DefaultUpstreamServers = value;
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Changed DefaultUpstreamServers to '" + string.Join(", ", value) + "'");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Changed DefaultUpstreamServers to '" + string.Join(", ", value) + "'");
             }
         }
 
@@ -456,7 +456,7 @@ namespace RalnotoService
         public void SetUseDefaultUpstreamServersOnly(Boolean value)
         {
             State.UseDefaultUpstreamServersOnly = value;
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Changed UseDefaultUpstreamServersOnly to '" + value + "'");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Changed UseDefaultUpstreamServersOnly to '" + value + "'");
         }
 
         public int GetMaxCacheSize()
@@ -467,7 +467,7 @@ namespace RalnotoService
         public void SetMaxCacheSize(int value)
         {
             State.MaxCacheSize = value;
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Changed MaxCacheSize to '" + value + "'");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Changed MaxCacheSize to '" + value + "'");
         }
 
         public bool GetAutoUpdate()
@@ -478,12 +478,12 @@ namespace RalnotoService
         public void SetAutoUpdate(Boolean value)
         {
             State.AutoUpdate = value;
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Changed AutoUpdate to '" + value + "'");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Changed AutoUpdate to '" + value + "'");
         }
 
         public void ReloadMyAccessList()
         {
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Requested to reload My Custom Domain list.");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Requested to reload My Custom Domain list.");
 
             AccessList al = domainAccessManager.GetMyAccessList();
 
@@ -517,7 +517,7 @@ namespace RalnotoService
 
         public void ReloadAccessLists()
         {
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Requested to reload all access list.");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Requested to reload all access list.");
 
             domainAccessManager.LoadAccessLists(State.AccessListSettings);
             NetworkConfigHelper.FlushWindowsDNSCache();
@@ -525,14 +525,14 @@ namespace RalnotoService
 
         public void SaveSettings()
         {
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Requested to save settings.");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Requested to save settings.");
 
             State.SaveSettings();
         }
 
         public void ReloadSettings()
         {            
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Requested to reload settings.");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Requested to reload settings.");
 
             State.ReadSettings();
 
@@ -551,16 +551,16 @@ namespace RalnotoService
 
             try
             {
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Requested latest lookup results.");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Requested latest lookup results.");
 
                 lookuplist = dnsServer.GetLookupResults();
 
-                Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Returning " + lookuplist.Count + " lookup results.");
+                Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Returning " + lookuplist.Count + " lookup results.");
             }
             catch (Exception e)
             {
-                Logger.Log(LogLevel.Fatal, this, MethodBase.GetCurrentMethod().Name, "Error while returning lookup results. Error: " + e);
-                Logger.Log(LogLevel.Fatal, this, MethodBase.GetCurrentMethod().Name, "Returning " + lookuplist.Count + " lookup results.");
+                Logger.Log(LogLevel.FATAL, this, MethodBase.GetCurrentMethod().Name, "Error while returning lookup results. Error: " + e);
+                Logger.Log(LogLevel.FATAL, this, MethodBase.GetCurrentMethod().Name, "Returning " + lookuplist.Count + " lookup results.");
             }
 
             return lookuplist;
@@ -607,21 +607,21 @@ namespace RalnotoService
                     if (domainAccessManager != null)
                         ReloadAccessLists();
 
-                    Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Updating access lists completed successfully.");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Updating access lists completed successfully.");
                 }
                 else
                 {
                     State.LastCheckUpdates = DateTime.Now;
                     // After a failure, the next try is one day later.
                     State.NextCheckUpdates = DateTime.Now.AddDays(1);
-                    Logger.Log(LogLevel.Warning, this, MethodBase.GetCurrentMethod().Name, "Error while updating access lists. Will retry after " + State.NextCheckUpdates);
+                    Logger.Log(LogLevel.WARN, this, MethodBase.GetCurrentMethod().Name, "Error while updating access lists. Will retry after " + State.NextCheckUpdates);
                 }
                 #endregion update domain lists
             }
             else if (isLicenseExpired)
             {
                 State.NextCheckUpdates = DateTime.Now.AddDays(3);
-                Logger.Log(LogLevel.Warning, this, MethodBase.GetCurrentMethod().Name, "Did not look for updates, because license has expired. Will retry after " + State.NextCheckUpdates);
+                Logger.Log(LogLevel.WARN, this, MethodBase.GetCurrentMethod().Name, "Did not look for updates, because license has expired. Will retry after " + State.NextCheckUpdates);
             }
             /* --------------------------
                - ...update domain lists -
@@ -630,7 +630,7 @@ namespace RalnotoService
 
         public void ResetStats()
         {
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Requested to reset stats.");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Requested to reset stats.");
 
             dnsServer.ResetStats();
             State.ResetStats();
@@ -671,7 +671,7 @@ namespace RalnotoService
 
         public void SetDynamicBlockerSensitivity(DynamicBlockerSensitivityThreshold value)
         {
-            Logger.Log(LogLevel.Debug, this, MethodBase.GetCurrentMethod().Name, "Changed DynBlockerSensitivity to '" + Enum.GetName(typeof(DynamicBlockerSensitivityThreshold), value) + "'");
+            Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Changed DynBlockerSensitivity to '" + Enum.GetName(typeof(DynamicBlockerSensitivityThreshold), value) + "'");
 
             State.DynBlockerSensitivity = value;
             domainAccessManager.SetRiskThresholdDynamicBlocker(State.DynBlockerSensitivity);

@@ -14,12 +14,13 @@ namespace Ralnoto.Tests
             TestEnvironment.Reset();
             try
             {
-                Logger.InitLogger("LoggerTest", 1024, 100, LogLevel.WARN);
-                Logger.Log(LogLevel.INFO, this, "LoggerWritesLevelsFromThreshold", "below the threshold");
-                Logger.Log(LogLevel.ERROR, this, "LoggerWritesLevelsFromThreshold", "at or above the threshold");
+                Logger.InitLogger("LoggerTest", 1024, 100, LogLevel.INFO);
+                Logger.Log(LogLevel.DEBUG, this, "LoggerWritesLevelsFromThreshold", "below the threshold");
+                Logger.Log(LogLevel.INFO, this, "LoggerWritesLevelsFromThreshold", "at or above the threshold");
                 Logger.FlushLog();
 
                 string log = File.ReadAllText(Path.Combine(Constants.LOG_DIR, "LoggerTest.log"));
+                Assert.Contains("][INFO  ][", log);
                 Assert.Contains("at or above the threshold", log);
                 Assert.DoesNotContain("below the threshold", log);
             }

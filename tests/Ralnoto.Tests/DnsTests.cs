@@ -114,6 +114,45 @@ namespace Ralnoto.Tests
         }
 
         [Fact]
+        public void LargeAnswerComesWholeOverUdpThenTcp()
+        {
+            DnsServerWrapper wrapper = new DnsServerWrapper(new DomainAccessManager(DynamicBlockerSensitivityThreshold.Disabled), new List<IPAddress> { TestEnvironment.Upstream }, 100, 2, 1, 8, 3, 2000);
+            Assert.True(wrapper.StartServer());
+            try
+            {
+                // The stand-in's TXT record holds three strings of 200 bytes.
+                DnsMessage whole = new DnsClient(IPAddress.Loopback, 2000).Resolve("large.allowed.test", (RecordType)16, RecordClass.INet);
+                Assert.False(whole.IsTruncated);
+                Assert.Equal(603, Assert.Single(whole.AnswerRecords).Data.Length);
+
+                // Over UDP a plain query gets only what fits in 512 bytes, with TC set; one whose
+                // OPT record offers more gets it all.
+                DnsMessage query = new DnsMessage { TransactionID = 7, IsQuery = true, IsRecursionDesired = true };
+                query.Questions.Add(new DnsQuestion("large.allowed.test", (RecordType)16, RecordClass.INet));
+                using (UdpClient udp = new UdpClient(AddressFamily.InterNetwork))
+                {
+                    udp.Client.ReceiveTimeout = 2000;
+                    udp.Connect(IPAddress.Loopback, 53);
+                    IPEndPoint remote = null;
+                    udp.Send(query.Encode(), query.Encode().Length);
+                    DnsMessage truncated = DnsMessage.Parse(udp.Receive(ref remote));
+                    Assert.True(truncated.IsTruncated);
+                    Assert.Empty(truncated.AnswerRecords);
+
+                    query.AdditionalRecords.Add(new DnsRecord("", RecordType.Opt, (RecordClass)1232, 0, new byte[0]));
+                    udp.Send(query.Encode(), query.Encode().Length);
+                    DnsMessage withOpt = DnsMessage.Parse(udp.Receive(ref remote));
+                    Assert.False(withOpt.IsTruncated);
+                    Assert.Equal(603, Assert.Single(withOpt.AnswerRecords).Data.Length);
+                }
+            }
+            finally
+            {
+                wrapper.StopServer();
+            }
+        }
+
+        [Fact]
         public void CompressedNamesAreReadAndWrittenBack()
         {
             byte[] wire = new byte[] { 0x12, 0x34, 0x81, 0x80, 0, 1, 0, 1, 0, 0, 0, 0 }
@@ -165,7 +204,24 @@ namespace Ralnoto.Tests
             Assert.Null(cache.Get(noSoaQuestion));
             Thread.Sleep(1100);
             Assert.Null(cache.Get(question));
-            Assert.Same(negative, cache.Get(negativeQuestion).GetOriginalAnswer());
+            Assert.Equal(ReturnCode.NxDomain, cache.Get(negativeQuestion).GetOriginalAnswer().ReturnCode);
+        }
+
+        [Fact]
+        public void CachedRepliesKeepTheirOwnIDs()
+        {
+            DnsServerCache cache = new DnsServerCache(10, 0);
+            DnsQuestion question = new DnsQuestion("a.test", RecordType.A, RecordClass.INet);
+            cache.Add(question, answer("a.test", 60));
+
+            // The wrapper writes each client's ID into the cached answer it sends.
+            DnsMessage first = cache.Get(question).GetOriginalAnswer();
+            first.TransactionID = 1;
+            DnsMessage second = cache.Get(question).GetOriginalAnswer();
+            second.TransactionID = 2;
+
+            Assert.Equal(1, first.TransactionID);
+            Assert.Equal(new byte[] { 127, 0, 0, 10 }, second.AnswerRecords[0].Data);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using BellaVia.Net;
 using BellaVia.Net.Dns;
+using Microsoft.Win32;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -16,29 +17,41 @@ namespace Ralnoto.Tests
         public void RedirectThenRestoreThroughNetsh()
         {
             TestEnvironment.Reset();
+            // Windows keeps DNS servers set by hand in the NameServer value; here one adapter's
+            // IPv4 servers get one, the others come from DHCP.
+            NetworkInterface adapter = NetworkInterface.GetAllNetworkInterfaces().First(NetworkConfigHelper.IsInterfaceOperational);
+            string ownServers = string.Join(",", adapter.GetIPProperties().DnsAddresses.Where(i => i.AddressFamily == AddressFamily.InterNetwork && !i.Equals(IPAddress.Loopback)));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + adapter.Id))
+            {
+                key.SetValue("NameServer", ownServers);
+                try
+                {
+                    Assert.True(NetworkConfigHelper.OverwriteDnsServer(new List<IPAddress> { TestEnvironment.Upstream }) > 0);
+                }
+                finally
+                {
+                    key.DeleteValue("NameServer");
+                }
+            }
 
-            Assert.True(NetworkConfigHelper.OverwriteDnsServer(new List<IPAddress> { TestEnvironment.Upstream }) > 0);
-
-            Assert.Contains(File.ReadAllLines(TestEnvironment.NetshState), i => i.EndsWith("\tipv4\tstatic\t127.0.0.1"));
+            Assert.Contains(adapter.Name + "\tipv4\tstatic\t127.0.0.1", File.ReadAllLines(TestEnvironment.NetshState));
             Assert.True(NetworkConfigHelper.IsInterceptionActive);
             Assert.Equal(0, NetworkConfigHelper.OverwriteDnsServer(new List<IPAddress> { TestEnvironment.Upstream }));
             // A restarted service finds the redirected adapters again.
             NetworkConfigHelper.Init();
             Assert.True(NetworkConfigHelper.IsInterceptionActive);
-            Dictionary<string, List<IPAddress>> record = NetworkConfigHelper.OverwrittenInterfaces();
 
             Assert.True(NetworkConfigHelper.RestoreOriginalDnsServerSettings());
 
             Assert.False(NetworkConfigHelper.IsInterceptionActive);
             string[] restored = File.ReadAllLines(TestEnvironment.NetshState);
-            foreach (KeyValuePair<string, List<IPAddress>> item in record)
-            {
-                NetworkInterface adapter = NetworkInterface.GetAllNetworkInterfaces().Single(i => i.Name == item.Key);
-                Assert.Equal(adapter.GetIPProperties().DnsAddresses.Where(i => !i.Equals(IPAddress.Loopback) && !i.Equals(IPAddress.IPv6Loopback)), item.Value);
-                List<IPAddress> ipv4 = item.Value.Where(i => i.AddressFamily == AddressFamily.InterNetwork).ToList();
-                Assert.Contains(item.Key + "\tipv4\t" + (ipv4.Count > 0 ? "static\t" + string.Join(",", ipv4) : "dhcp\t"), restored);
-            }
+            Assert.Contains(adapter.Name + "\tipv4\tstatic\t" + ownServers, restored);
             Assert.False(NetworkConfigHelper.RestoreOriginalDnsServerSettings());
+
+            // Without the value the same servers came from DHCP.
+            NetworkConfigHelper.OverwriteDnsServer(new List<IPAddress> { TestEnvironment.Upstream });
+            NetworkConfigHelper.RestoreOriginalDnsServerSettings();
+            Assert.Contains(adapter.Name + "\tipv4\tdhcp\t", File.ReadAllLines(TestEnvironment.NetshState));
         }
 
         [Fact]

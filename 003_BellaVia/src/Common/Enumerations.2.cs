@@ -39,7 +39,6 @@ namespace BellaVia.Common
         /// <summary>
         /// Levels rise with severity, so a threshold compare keeps this order and these values.
         /// </summary>
-        TRACE = 0, DEBUG = 1, INFO = 2, WARN = 3, ERROR = 4, FATAL = 5,
-        Trace = TRACE, Debug = DEBUG, Info = INFO, Information = INFO, Warning = WARN, Error = ERROR, Fatal = FATAL
+        TRACE = 0, DEBUG = 1, INFO = 2, WARN = 3, ERROR = 4, FATAL = 5
     }
 }

@@ -8,8 +8,9 @@ namespace BellaVia.Common
         NotListed = 0,
         Exempt = 1,
         Blocked = 2,
-        BlockFound = Blocked,
-        BlockFoundAndExempted = Exempt
+        // IsListed does not return these two in this version.
+        BlockFound = 3,
+        BlockFoundAndExempted = 4
     }
 
     public enum IpVersion

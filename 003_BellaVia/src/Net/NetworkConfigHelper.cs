@@ -1,5 +1,6 @@
 using BellaVia.Common;
 using BellaVia.Net.Dns;
+using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +28,12 @@ namespace BellaVia.Net
         /// </summary>
         private static Dictionary<string, List<IPAddress>> overwrittenInterfaces = new Dictionary<string, List<IPAddress>>();
 
+        /// <summary>
+        /// Adapter name to its stacks ("ipv4", "ipv6") whose DNS servers were set by hand; the
+        /// others had theirs from DHCP and get DHCP back.
+        /// </summary>
+        private static Dictionary<string, List<string>> staticStacks = new Dictionary<string, List<string>>();
+
         private static string recordPath
         {
             get { return Path.Combine(Path.GetDirectoryName(Constants.SETTINGS_FULL_PATH), "OverwrittenInterfaces.xml"); }
@@ -39,6 +46,7 @@ namespace BellaVia.Net
         public static void Init()
         {
             overwrittenInterfaces = new Dictionary<string, List<IPAddress>>();
+            staticStacks = new Dictionary<string, List<string>>();
             try
             {
                 if (File.Exists(recordPath))
@@ -47,6 +55,7 @@ namespace BellaVia.Net
                     foreach (XElement item in XDocument.Load(recordPath).Root.Elements("Interface"))
                     {
                         overwrittenInterfaces[item.Attribute("Name").Value] = item.Elements("Server").Where(i => IPAddress.TryParse(i.Value, out address)).Select(i => IPAddress.Parse(i.Value)).ToList();
+                        staticStacks[item.Attribute("Name").Value] = item.Elements("Static").Select(i => i.Value).ToList();
                     }
                 }
             }
@@ -166,6 +175,8 @@ namespace BellaVia.Net
                     // The local server's own addresses are not recorded, so a restore never points
                     // an adapter back at it.
                     List<IPAddress> ownServers = ni.GetIPProperties().DnsAddresses.Where(i => !i.Equals(IPAddress.Loopback) && !i.Equals(IPAddress.IPv6Loopback)).ToList();
+                    // Read before the redirect, which sets the adapter's servers by hand.
+                    staticStacks[ni.Name] = new[] { "ipv4", "ipv6" }.Where(stack => isSetByHand(ni.Id, stack)).ToList();
                     if (ni.Supports(NetworkInterfaceComponent.IPv4))
                     {
                         setDnsServer(ni.Name, "ipv4", IPAddress.Loopback);
@@ -192,8 +203,8 @@ namespace BellaVia.Net
         }
 
         /// <summary>
-        /// Sets each recorded adapter back to its recorded servers, or to DHCP where it had none,
-        /// and clears the record. Returns true when it restored any.
+        /// Sets each recorded adapter back to its recorded servers where they were set by hand, else
+        /// to DHCP, and clears the record. Returns true when it restored any.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static bool RestoreOriginalDnsServerSettings()
@@ -205,11 +216,13 @@ namespace BellaVia.Net
 
             foreach (KeyValuePair<string, List<IPAddress>> item in overwrittenInterfaces)
             {
-                restoreDnsServers(item.Key, "ipv4", item.Value.Where(i => i.AddressFamily == AddressFamily.InterNetwork).ToList());
-                restoreDnsServers(item.Key, "ipv6", item.Value.Where(i => i.AddressFamily == AddressFamily.InterNetworkV6).ToList());
+                List<string> setByHand = staticStacks.ContainsKey(item.Key) ? staticStacks[item.Key] : new List<string>();
+                restoreDnsServers(item.Key, "ipv4", setByHand.Contains("ipv4"), item.Value.Where(i => i.AddressFamily == AddressFamily.InterNetwork).ToList());
+                restoreDnsServers(item.Key, "ipv6", setByHand.Contains("ipv6"), item.Value.Where(i => i.AddressFamily == AddressFamily.InterNetworkV6).ToList());
                 Logger.Log(LogLevel.DEBUG, "NetworkConfigHelper", "RestoreOriginalDnsServerSettings", "Restored interface " + item.Key + " to DNS servers: " + string.Join(", ", item.Value));
             }
             overwrittenInterfaces.Clear();
+            staticStacks.Clear();
             saveRecord();
             return true;
         }
@@ -279,9 +292,22 @@ namespace BellaVia.Net
             return ni.GetIPProperties().DnsAddresses.Any(i => i.AddressFamily == family && !IPAddress.IsLoopback(i));
         }
 
-        private static void restoreDnsServers(string interfaceName, string stack, List<IPAddress> servers)
+        /// <summary>
+        /// True when Windows keeps DNS servers set by hand for the adapter's stack: the NameServer
+        /// value, which is empty or absent when they come from DHCP.
+        /// </summary>
+        private static bool isSetByHand(string interfaceId, string stack)
         {
-            if (servers.Count == 0)
+            string keyName = @"SYSTEM\CurrentControlSet\Services\" + (stack == "ipv4" ? "Tcpip" : "Tcpip6") + @"\Parameters\Interfaces\" + interfaceId;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName))
+            {
+                return key != null && !string.IsNullOrWhiteSpace(key.GetValue("NameServer") as string);
+            }
+        }
+
+        private static void restoreDnsServers(string interfaceName, string stack, bool setByHand, List<IPAddress> servers)
+        {
+            if (!setByHand || servers.Count == 0)
             {
                 GenericMethods.StartProcess("netsh", "interface " + stack + " set dnsservers name=\"" + interfaceName + "\" source=dhcp", true);
                 return;
@@ -304,7 +330,8 @@ namespace BellaVia.Net
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(recordPath));
                 new XDocument(new XElement("OverwrittenInterfaces", overwrittenInterfaces.Select(i =>
-                    new XElement("Interface", new XAttribute("Name", i.Key), i.Value.Select(j => new XElement("Server", j.ToString())))))).Save(recordPath);
+                    new XElement("Interface", new XAttribute("Name", i.Key), i.Value.Select(j => new XElement("Server", j.ToString())),
+                        staticStacks[i.Key].Select(j => new XElement("Static", j)))))).Save(recordPath);
             }
             catch (Exception ex)
             {

@@ -6,7 +6,8 @@ using System.Net.Sockets;
 namespace BellaVia.Net.Dns
 {
     /// <summary>
-    /// Asks one DNS server over UDP port 53 and waits for the answer that carries the query's ID.
+    /// Asks one DNS server over UDP port 53 and waits for the answer that carries the query's ID;
+    /// a truncated answer is asked for again over TCP.
     /// </summary>
     public class DnsClient
     {
@@ -73,7 +74,9 @@ namespace BellaVia.Net.Dns
 
                         if (!response.IsQuery && response.TransactionID == query.TransactionID)
                         {
-                            return response;
+                            // A truncated answer is asked for again over TCP, which carries it
+                            // whole.
+                            return response.IsTruncated ? resolveTcp(query, deadline) : response;
                         }
                     }
                 }
@@ -82,6 +85,39 @@ namespace BellaVia.Net.Dns
             {
                 Logger.Log(LogLevel.TRACE, this, "Resolve", "No answer from " + server + ". Error: " + ex.Message);
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Asks over TCP port 53 within what is left until the deadline. Returns the answer, or
+        /// null when the time runs out or the connection ends first.
+        /// </summary>
+        private DnsMessage resolveTcp(DnsMessage query, DateTime deadline)
+        {
+            using (Socket socket = new Socket(server.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
+            {
+                IAsyncResult connecting = socket.BeginConnect(new IPEndPoint(server, DnsPort), null, null);
+                int remaining = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
+                if (remaining <= 0 || !connecting.AsyncWaitHandle.WaitOne(remaining))
+                {
+                    return null;
+                }
+                socket.EndConnect(connecting);
+
+                remaining = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
+                if (remaining <= 0)
+                {
+                    return null;
+                }
+                socket.SendTimeout = remaining;
+                socket.ReceiveTimeout = remaining;
+                using (NetworkStream stream = new NetworkStream(socket))
+                {
+                    DnsServer.WriteTcpMessage(stream, query.Encode());
+                    byte[] data = DnsServer.ReadTcpMessage(stream);
+                    DnsMessage response = data == null ? null : DnsMessage.Parse(data);
+                    return response != null && !response.IsQuery && response.TransactionID == query.TransactionID ? response : null;
+                }
             }
         }
     }

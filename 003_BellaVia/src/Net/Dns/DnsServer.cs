@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -9,7 +11,8 @@ namespace BellaVia.Net.Dns
     /// <summary>
     /// Listens on UDP and TCP port 53 of one address. Each query is handed to QueryReceived, and
     /// the Response its handler sets is sent back; over TCP each message carries a two-byte length
-    /// in front. Data that does not parse as a query is dropped.
+    /// in front. Data that does not parse as a query is dropped. Over UDP a response longer than
+    /// the client can take is cut short with TC set.
     /// </summary>
     public class DnsServer
     {
@@ -107,7 +110,7 @@ namespace BellaVia.Net.Dns
                     continue;
                 }
 
-                byte[] response = processMessage(buffer, received);
+                byte[] response = processMessage(buffer, received, true);
                 if (response != null)
                 {
                     try
@@ -154,19 +157,17 @@ namespace BellaVia.Net.Dns
                         client.ReceiveTimeout = TcpTimeout;
                         client.SendTimeout = TcpTimeout;
                         NetworkStream stream = client.GetStream();
-                        byte[] lengthField;
+                        byte[] message;
                         // The connection stays open for further queries until the client closes
                         // it or sends something that is not a query.
-                        while ((lengthField = readExactly(stream, 2)) != null)
+                        while ((message = ReadTcpMessage(stream)) != null)
                         {
-                            byte[] message = readExactly(stream, (lengthField[0] << 8) | lengthField[1]);
-                            byte[] response = message == null ? null : processMessage(message, message.Length);
+                            byte[] response = processMessage(message, message.Length, false);
                             if (response == null)
                             {
                                 break;
                             }
-                            stream.Write(new byte[] { (byte)(response.Length >> 8), (byte)response.Length }, 0, 2);
-                            stream.Write(response, 0, response.Length);
+                            WriteTcpMessage(stream, response);
                         }
                     }
                     catch (IOException)
@@ -180,6 +181,21 @@ namespace BellaVia.Net.Dns
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Reads one message with its two-byte length in front; null when the stream ends first.
+        /// </summary>
+        internal static byte[] ReadTcpMessage(Stream stream)
+        {
+            byte[] lengthField = readExactly(stream, 2);
+            return lengthField == null ? null : readExactly(stream, (lengthField[0] << 8) | lengthField[1]);
+        }
+
+        internal static void WriteTcpMessage(Stream stream, byte[] message)
+        {
+            stream.Write(new byte[] { (byte)(message.Length >> 8), (byte)message.Length }, 0, 2);
+            stream.Write(message, 0, message.Length);
         }
 
         private static byte[] readExactly(Stream stream, int count)
@@ -201,7 +217,7 @@ namespace BellaVia.Net.Dns
         /// <summary>
         /// Returns the encoded response, or null when nothing is to be sent.
         /// </summary>
-        private byte[] processMessage(byte[] buffer, int length)
+        private byte[] processMessage(byte[] buffer, int length, bool udp)
         {
             DnsMessage query;
             try
@@ -227,12 +243,50 @@ namespace BellaVia.Net.Dns
 
             try
             {
-                return args.Response == null ? null : args.Response.Encode();
+                if (args.Response == null)
+                {
+                    return null;
+                }
+                byte[] response = args.Response.Encode();
+                return udp ? truncate(response, maxUdpLength(query)) : response;
             }
             catch (Exception)
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// What a client takes over UDP: 512 bytes, or the larger size its OPT record offers
+        /// (RFC 6891, 6.2.5).
+        /// </summary>
+        private static int maxUdpLength(DnsMessage query)
+        {
+            DnsRecord opt = query.AdditionalRecords.FirstOrDefault(i => i.RecordType == RecordType.Opt);
+            return opt == null ? 512 : Math.Max(512, (int)opt.RecordClass);
+        }
+
+        /// <summary>
+        /// A response longer than maxLength goes out with TC set and only the records that fit,
+        /// dropped from the end of the additional, authority and then answer sections, so the
+        /// client asks again over TCP.
+        /// </summary>
+        private static byte[] truncate(byte[] response, int maxLength)
+        {
+            if (response.Length <= maxLength)
+            {
+                return response;
+            }
+            DnsMessage message = DnsMessage.Parse(response);
+            message.IsTruncated = true;
+            List<DnsRecord>[] sections = { message.AdditionalRecords, message.AuthorityRecords, message.AnswerRecords };
+            List<DnsRecord> section;
+            while (response.Length > maxLength && (section = sections.FirstOrDefault(i => i.Count > 0)) != null)
+            {
+                section.RemoveAt(section.Count - 1);
+                response = message.Encode();
+            }
+            return response;
         }
     }
 }

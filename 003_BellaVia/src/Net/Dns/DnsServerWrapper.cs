@@ -303,8 +303,8 @@ namespace BellaVia.Net.Dns
 
                         DnsMessageBase cachedResponse = serverCacheEntry.GetOriginalAnswer();
 
-                        // Cached answers are shared between requests, so the ID must be set anew
-                        // for each client.
+                        // The cached answer is a copy for this request alone; it gets this
+                        // client's ID.
                         cachedResponse.TransactionID = query.TransactionID;
 
                         // Mark the answer from cache

@@ -14,6 +14,7 @@ namespace BellaVia.Net.Dns
         Ptr = 12,
         Mx = 15,
         Aaaa = 28,
-        Srv = 33
+        Srv = 33,
+        Opt = 41
     }
 }

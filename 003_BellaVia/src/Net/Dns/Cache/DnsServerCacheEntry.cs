@@ -24,11 +24,11 @@ namespace BellaVia.Net.Dns.Cache
         internal int Hits { get; set; }
 
         /// <summary>
-        /// Returns the stored answer itself, not a copy.
+        /// Returns a copy of the stored answer, so each reply can carry its own client's ID.
         /// </summary>
         public DnsMessage GetOriginalAnswer()
         {
-            return answer;
+            return DnsMessage.Parse(answer.Encode());
         }
     }
 }
