@@ -216,7 +216,7 @@ namespace BellaVia.Net
 
             foreach (KeyValuePair<string, List<IPAddress>> item in overwrittenInterfaces)
             {
-                List<string> setByHand = staticStacks.ContainsKey(item.Key) ? staticStacks[item.Key] : new List<string>();
+                List<string> setByHand = staticStacks[item.Key];
                 restoreDnsServers(item.Key, "ipv4", setByHand.Contains("ipv4"), item.Value.Where(i => i.AddressFamily == AddressFamily.InterNetwork).ToList());
                 restoreDnsServers(item.Key, "ipv6", setByHand.Contains("ipv6"), item.Value.Where(i => i.AddressFamily == AddressFamily.InterNetworkV6).ToList());
                 Logger.Log(LogLevel.DEBUG, "NetworkConfigHelper", "RestoreOriginalDnsServerSettings", "Restored interface " + item.Key + " to DNS servers: " + string.Join(", ", item.Value));
