@@ -750,8 +750,11 @@ namespace EvviTia
                         }
                     }
                 }));
-                // Save updates
-                myList.SaveList();
+                // Save updates; a list that could not be saved fails the task
+                if (!myList.SaveList())
+                {
+                    throw new System.IO.IOException("Unable to save the custom domain list.");
+                }
                 // The service is told to reload only after the file has been saved, so it reads
                 // the new entries.
                 ralnotoService.ReloadMyAccessList();
@@ -761,6 +764,17 @@ namespace EvviTia
                 lstProcessedLookups.UnselectAll();
                 pgbLoading.Visibility = Visibility.Hidden;
                 pgbLoading.IsIndeterminate = false;
+                if (result.IsFaulted)
+                {
+                    BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this, "addEntriesToMyList",
+                                                    "Error while adding domains to the custom domain list. Error: " + result.Exception.ToString());
+                    MessageBox.Show(this,
+                                    "Unable to add the selected domains to your custom domain list.",
+                                    "Ralnoto",
+                                    MessageBoxButton.OK,
+                                    MessageBoxImage.Warning);
+                    return;
+                }
                 MessageBox.Show(this, 
                                 "Selected domains have been added to your custom domain list.", 
                                 "Ralnoto", 
@@ -848,8 +862,19 @@ namespace EvviTia
                     cmdSettingsApply.Cursor = System.Windows.Input.Cursors.Arrow;
                     pgbLoading.Visibility = Visibility.Hidden;
                     pgbLoading.IsIndeterminate = false;
-                    BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.DEBUG, this, "cmdSettingsApply_Click",
-                                                    "Successfully applied settings.");
+                    if (result.IsFaulted)
+                    {
+                        BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this, "cmdSettingsApply_Click",
+                                                        "Error while applying settings. Error: " + result.Exception.ToString());
+                        MessageBox.Show(this,
+                                        "Unable to apply the settings. Please make sure the service is started on this computer.",
+                                        "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
+                    else
+                    {
+                        BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.DEBUG, this, "cmdSettingsApply_Click",
+                                                        "Successfully applied settings.");
+                    }
                 }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.FromCurrentSynchronizationContext());
             }
             catch(Exception exception)

@@ -135,6 +135,14 @@ namespace EvviTia
                                 // Runs on the UI thread through uiThread. Buttons stay disabled
                                 // until this point, so no handler can reach domainListing or
                                 // myView while they are still null.
+                                if (result.IsFaulted)
+                                {
+                                    Logger.Log(LogLevel.ERROR, this, "asyncLoadList", "Error loading My Custom Domain list. Error: " + result.Exception.ToString());
+                                    MessageBox.Show("Error loading My Custom Domain list.", "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                    this.Close();
+                                    return;
+                                }
+
                                 this.lstDomains.ItemsSource = this.domainListing;
                                 this.myView = (CollectionView)CollectionViewSource.GetDefaultView(this.lstDomains.ItemsSource);
                                 // Groups rows by kind in the order never-block, block, generic
@@ -198,43 +206,42 @@ namespace EvviTia
                             () =>
                             {
                                 string line = "";
-                                var reader = new System.IO.StreamReader(resultFilename);
-                                while ((line = reader.ReadLine()) != null)
+                                using (var reader = new System.IO.StreamReader(resultFilename))
                                 {
-                                    // Lower-casing makes the duplicate check below match entries
-                                    // from the file regardless of case.
-                                    line = line.ToLower().Trim().ToLower();
-                                    // A line holding "#" anywhere is skipped whole, so a mapping
-                                    // followed by a trailing comment is not imported. Lines of two
-                                    // characters or fewer are also skipped.
-                                    if (line.Length > 2 && !line.Contains("#") && GenericMethods.IsValidDomainName(line))
+                                    while ((line = reader.ReadLine()) != null)
                                     {
-                                        var newItem = new MyDomainListItem();
-                                        // Prefixes only "*", with no dot. "example.com" becomes
-                                        // "*example.com".
-                                        newItem.SearchString = "*" + line;
-                                        newItem.DisplayDomain = MyDomainListItem.GetFriendlySearchStringDescription(newItem.SearchString);
-                                        newItem.SelectedAction = "Block All";
-                                        newItem.ActionOptions = new List<string>() { "Block All", "Never Block" };
-                                        newItem.SortOrder = 1;
-                                        // Skips a domain already listed under any action or TLD
-                                        // row. addedHosts counts only the rows actually added, so
-                                        // re-importing the same file reports 0.
-                                        if (!this.domainListing.Any(
-                                            delegate(MyDomainListItem i)
-                                            {
-                                                return i.SearchString.Equals(newItem.SearchString);
-                                            }
-                                            ))
+                                        // Lower-casing makes the duplicate check below match entries
+                                        // from the file regardless of case.
+                                        line = line.ToLower().Trim().ToLower();
+                                        // A line holding "#" anywhere is skipped whole, so a mapping
+                                        // followed by a trailing comment is not imported. Lines of two
+                                        // characters or fewer are also skipped.
+                                        if (line.Length > 2 && !line.Contains("#") && GenericMethods.IsValidDomainName(line))
                                         {
-                                            this.domainListing.Add(newItem);
-                                            addedHosts++;
+                                            var newItem = new MyDomainListItem();
+                                            // Prefixes only "*", with no dot. "example.com" becomes
+                                            // "*example.com".
+                                            newItem.SearchString = "*" + line;
+                                            newItem.DisplayDomain = MyDomainListItem.GetFriendlySearchStringDescription(newItem.SearchString);
+                                            newItem.SelectedAction = "Block All";
+                                            newItem.ActionOptions = new List<string>() { "Block All", "Never Block" };
+                                            newItem.SortOrder = 1;
+                                            // Skips a domain already listed under any action or TLD
+                                            // row. addedHosts counts only the rows actually added, so
+                                            // re-importing the same file reports 0.
+                                            if (!this.domainListing.Any(
+                                                delegate(MyDomainListItem i)
+                                                {
+                                                    return i.SearchString.Equals(newItem.SearchString);
+                                                }
+                                                ))
+                                            {
+                                                this.domainListing.Add(newItem);
+                                                addedHosts++;
+                                            }
                                         }
                                     }
                                 }
-
-                                reader.Close();
-                                reader.Dispose();
                             }
                     ).ContinueWith(
                                 result =>
@@ -247,6 +254,12 @@ namespace EvviTia
                                     }
 
                                     this.refreshView();
+                                    if (result.IsFaulted)
+                                    {
+                                        Logger.Log(LogLevel.ERROR, this, "cmdImport_Click", "Error importing domains from hosts file. Error: " + result.Exception.ToString());
+                                        MessageBox.Show("Error importing domains from hosts file.", "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                        return;
+                                    }
                                     // "N0" groups thousands, so 1234 shows as "1,234".
                                     Logger.Log(LogLevel.INFO, this, "cmdImport_Click", "Succesfully imported " + addedHosts.ToString("N0") + " domains from " + resultFilename + ".");
                                     MessageBox.Show(addedHosts.ToString("N0") + " domains added.", "Ralnoto", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -44,9 +44,10 @@ namespace RalnotoService
         {
             try
             {
-                MyWebClient client = new MyWebClient();
-                client.DownloadFile(url, localPath);
-                client.Dispose();
+                using (MyWebClient client = new MyWebClient())
+                {
+                    client.DownloadFile(url, localPath);
+                }
             }
             catch (Exception ex)
             {
@@ -86,9 +87,11 @@ namespace RalnotoService
                 Logger.Log(LogLevel.INFO, "ListUpdateController", "Update", "Starting update of lists. ProfessionalLicenseInstalled=" + LicControl.IsValidLicenseInstalled().ToString());
                 Directory.CreateDirectory(Constants.LISTS_DIR);
 
-                MyWebClient client = new MyWebClient();
-                string indexStr = client.DownloadString(getIndexURL());
-                client.Dispose();
+                string indexStr;
+                using (MyWebClient client = new MyWebClient())
+                {
+                    indexStr = client.DownloadString(getIndexURL());
+                }
                 XDocument index = XDocument.Parse(indexStr);
 
                 // A missing ListID, FriendlyName, DefaultEnabled or Version element, or a value

@@ -41,7 +41,7 @@ namespace RalnotoService
 
         #region init
         /// <summary>
-        /// OnStop polls this, so it must turn true only after the constructor has finished.
+        /// The manager polls this, so it must turn true only after the constructor has finished.
         /// </summary>
         public bool IsInitialized()
         {
@@ -113,7 +113,7 @@ namespace RalnotoService
             NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(networkConfigChangedCallback);
             // Too many failed upstream queries takes the same path as a network change.
             dnsServer.ExcessFailedQueriesEvent += eventRequestsNewResolvers;
-            // Set last, so OnStop does not call Terminate on a half-built controller.
+            // Set last, so the manager does not use a half-built controller.
             isServiceInitialized = true;
         }
         #endregion init

@@ -218,8 +218,8 @@ namespace RalnotoService
             Logger.Log(LogLevel.TRACE, "State", "ReadSettings", "Loading settings.");
             try
             {
-                // Load or parse errors are caught by the outer handler and only logged, leaving
-                // the in-memory values unchanged.
+                // Load or parse errors are caught by the outer handler, which then takes the
+                // same .old and default path as a file of another version.
                 XDocument xdoc = XDocument.Load(Constants.SETTINGS_FULL_PATH);
                 if (xdoc.Root.Element("Version") != null)
                 {
@@ -246,7 +246,7 @@ namespace RalnotoService
                         autoUpdateLists = GenericMethods.GetBoolFromXML(xdoc, "AutoUpdateLists", true);
                         lastCheckUpdates = Constants.OFFSET_DATETIME.AddSeconds(GenericMethods.GetDoubleFromXML(xdoc, "LastCheckUpdates", 0, double.MaxValue, DateTime.Now.Subtract(Constants.OFFSET_DATETIME).TotalSeconds));
                         nextCheckUpdates = Constants.OFFSET_DATETIME.AddSeconds(GenericMethods.GetDoubleFromXML(xdoc, "NextCheckUpdates", 0, double.MaxValue, DateTime.Now.Subtract(Constants.OFFSET_DATETIME).TotalSeconds));
-                        maxLogBufferLines = GenericMethods.GetIntFromXML(xdoc, "MaxLogBufferLines", 1, 100, 1);
+                        maxLogBufferLines = GenericMethods.GetIntFromXML(xdoc, "MaxLogBufferLines", 1, 1000, 1);
                         maxLogFileSizeKB = GenericMethods.GetIntFromXML(xdoc, "MaxLogFileSizeKB", 0, 100 * 1024, 10 * 1024);
                         serverThreadsUDP = GenericMethods.GetIntFromXML(xdoc, "ServerThreadsUDP", 1, 32, 4);
                         serverThreadsTCP = GenericMethods.GetIntFromXML(xdoc, "ServerThreadsTCP", 1, 32, 1);
@@ -269,7 +269,7 @@ namespace RalnotoService
                         {
                             // Each AccessList must have all four child elements with parsable
                             // values. One bad entry throws, and the outer catch then abandons the
-                            // rest of the read.
+                            // rest of the read and writes the defaults.
                             accessListSettings = xdoc.Root.Element("AccessLists").Descendants("AccessList").Select(i =>
                             { return new AccessListInfo(i.Element("ListID").Value, i.Element("FriendlyName").Value, Boolean.Parse(i.Element("Enabled").Value), Int32.Parse(i.Element("Version").Value)); }).ToList();
                         }
@@ -302,23 +302,25 @@ namespace RalnotoService
                 }
 
                 Logger.Log(LogLevel.ERROR, "State", "ReadSettings", "Settings file is of an incompatible version. Writing current version to .old file and creating new settings file with default values.");
-                try
-                {
-                    FileInfo temp = new FileInfo(Constants.SETTINGS_FULL_PATH);
-                    // The .old file is overwritten each time and keeps the unreadable file before
-                    // InitiateFirstState replaces it.
-                    temp.CopyTo(temp.FullName + ".old", true);
-                }
-                catch (Exception e)
-                {
-                    Logger.Log(LogLevel.ERROR, "State", "ReadSettings", "Failed to copy settings file to backup file. Error: " + e.ToString());
-                }
-                InitiateFirstState();
             }
             catch (Exception e)
             {
-                Logger.Log(LogLevel.FATAL, "State", "ReadSettings", "Error loading settings. Error: " + e.ToString());
+                // A file that cannot be read is kept in the .old file and replaced like one of
+                // another version, so a later save does not write over it.
+                Logger.Log(LogLevel.FATAL, "State", "ReadSettings", "Error loading settings. Writing it to .old file and creating new settings file with default values. Error: " + e.ToString());
             }
+            try
+            {
+                FileInfo temp = new FileInfo(Constants.SETTINGS_FULL_PATH);
+                // The .old file is overwritten each time and keeps the unreadable file before
+                // InitiateFirstState replaces it.
+                temp.CopyTo(temp.FullName + ".old", true);
+            }
+            catch (Exception e)
+            {
+                Logger.Log(LogLevel.ERROR, "State", "ReadSettings", "Failed to copy settings file to backup file. Error: " + e.ToString());
+            }
+            InitiateFirstState();
         }
 
         /// <summary>

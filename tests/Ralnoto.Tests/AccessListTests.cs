@@ -3,6 +3,7 @@ using BellaVia.DomainAccess;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Xunit;
@@ -71,6 +72,11 @@ namespace Ralnoto.Tests
             Assert.Equal(AccessListResult.NotListed, list.IsListed("www.exact.test"));
             Assert.Equal(AccessListResult.NotListed, list.IsListed("mytrack.example"));
             Assert.Equal(AccessListResult.NotListed, list.IsListed("metrics.test"));
+
+            // A lone "*" is both a prefix and a suffix wildcard, and matches every name.
+            AccessList all = new AccessList(testList);
+            all.BlockListSearchStrings.Add("*");
+            Assert.Equal(AccessListResult.Blocked, all.IsListed("any.example"));
         }
 
         [Fact]
@@ -85,6 +91,9 @@ namespace Ralnoto.Tests
             Assert.Equal(AccessListResult.Blocked, list.IsListed("www.malware.test"));
             Assert.Equal(AccessListResult.NotListed, list.IsListed("malware.test.example"));
             Assert.Equal(AccessListResult.NotListed, wrongCount.IsListed("www.malware.test"));
+
+            // The DNS server's listener threads look names up in the same list at once.
+            Assert.All(Enumerable.Range(0, 2000).AsParallel().Select(i => list.IsListed("www.malware.test")).ToList(), i => Assert.Equal(AccessListResult.Blocked, i));
         }
 
         [Fact]

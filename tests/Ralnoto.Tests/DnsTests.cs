@@ -273,7 +273,7 @@ namespace Ralnoto.Tests
             Assert.Equal(7, blocker.GetRiskScore("x1-y2.tk", TestEnvironment.Upstream));
             // The stand-in has an MX for this one.
             Assert.Equal(5, blocker.GetRiskScore("mail2go.ru", TestEnvironment.Upstream));
-            Assert.Equal(1, new DynamicBlocker(DynamicBlockerSensitivityThreshold.Low).GetRiskScore("example.test", TestEnvironment.Upstream));
+            Assert.Equal(0, new DynamicBlocker(DynamicBlockerSensitivityThreshold.Low).GetRiskScore("example.test", TestEnvironment.Upstream));
 
             Assert.True(blocker.IsBlocked("x1-y2.tk", null));
             Assert.False(new DynamicBlocker(DynamicBlockerSensitivityThreshold.Disabled).IsBlocked("x1-y2.tk", null));

@@ -8,7 +8,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -52,6 +54,33 @@ namespace Ralnoto.Tests
             XDocument saved = XDocument.Load(Constants.SETTINGS_FULL_PATH);
             Assert.Equal("2", saved.Root.Element("QueriesReceivedTotal").Value);
             Assert.Equal("1", saved.Root.Element("QueriesBlockedTotal").Value);
+        }
+
+        [Fact]
+        public void FailedStartIsLoggedAndStopReturns()
+        {
+            TestEnvironment.Reset();
+            // A file where the Config folder belongs keeps the controller from being built.
+            string config = Path.GetDirectoryName(Constants.SETTINGS_FULL_PATH);
+            Directory.Delete(config, true);
+            File.WriteAllText(config, "");
+            try
+            {
+                Logger.InitLogger("ServiceStartTest", 1024, 100, LogLevel.INFO);
+                string log = Path.Combine(Constants.LOG_DIR, "ServiceStartTest.log");
+                RalnotoService.RalnotoService service = new RalnotoService.RalnotoService();
+                BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+
+                typeof(RalnotoService.RalnotoService).GetMethod("OnStart", flags).Invoke(service, new object[] { new string[0] });
+
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("Unable to start Ralnoto"), 10000));
+                Assert.True(Task.Run(() => typeof(RalnotoService.RalnotoService).GetMethod("OnStop", flags).Invoke(service, null)).Wait(10000));
+            }
+            finally
+            {
+                File.Delete(config);
+                Directory.CreateDirectory(config);
+            }
         }
 
         [Fact]

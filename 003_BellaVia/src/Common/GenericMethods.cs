@@ -151,96 +151,96 @@ namespace BellaVia.Common
             {
                 // The second argument false overwrites any earlier dump at this path instead of
                 // appending to it.
-                System.IO.TextWriter tw = new System.IO.StreamWriter(path, false);
-                string line = "";
-
-                tw.WriteLine("*** Ralnoto Application State ***");
-                tw.WriteLine(SystemDiagnosticInfo);
-
-                // Retrieve information on currently available NICs. Try catch for in-case we are on a machine without access
-                // To the NetworkInformation api.
-                tw.WriteLine("*** Network Config ***");
-                // This inner try lets a network failure still produce the Config and Log sections.
-                // Any other exception ends the whole dump, returns false, and can leave a partial
-                // file.
-                try
+                using (System.IO.TextWriter tw = new System.IO.StreamWriter(path, false))
                 {
-                    NetworkInterface[] nis = NetworkInterface.GetAllNetworkInterfaces();
-                    foreach (var ni in nis)
-                    {
-                        tw.WriteLine("Interface Info:");
-                        tw.WriteLine(" Name: " + ni.Name);
-                        tw.WriteLine(" InterfaceType: " + ni.NetworkInterfaceType);
-                        tw.WriteLine(" IsInterfaceOperational: " + NetworkConfigHelper.IsInterfaceOperational(ni).ToString());
-                        tw.WriteLine(" SupportIPv4: " + ni.Supports(NetworkInterfaceComponent.IPv4).ToString());
-                        tw.WriteLine(" SupportIPv6: " + ni.Supports(NetworkInterfaceComponent.IPv6).ToString());
+                    string line = "";
 
-                        IPInterfaceProperties ip = ni.GetIPProperties();
-                        if (ip != null)
+                    tw.WriteLine("*** Ralnoto Application State ***");
+                    tw.WriteLine(SystemDiagnosticInfo);
+
+                    // Retrieve information on currently available NICs. Try catch for in-case we are on a machine without access
+                    // To the NetworkInformation api.
+                    tw.WriteLine("*** Network Config ***");
+                    // This inner try lets a network failure still produce the Config and Log sections.
+                    // Any other exception ends the whole dump, returns false, and can leave a partial
+                    // file.
+                    try
+                    {
+                        NetworkInterface[] nis = NetworkInterface.GetAllNetworkInterfaces();
+                        foreach (var ni in nis)
                         {
-                            tw.WriteLine(" UnicastAddresses: " + string.Join(", ", ip.UnicastAddresses.Select(i => i.Address).ToList()));
-                            tw.WriteLine(" DhcpServerAddresses: " + string.Join(", ", ip.DhcpServerAddresses));
-                            tw.WriteLine(" DnsAddresses: " + string.Join(", ", ip.DnsAddresses));
-                            tw.WriteLine(" GatewayAddresses: " + string.Join(", ", ip.GatewayAddresses.Select(i => i.Address).ToList()));
+                            tw.WriteLine("Interface Info:");
+                            tw.WriteLine(" Name: " + ni.Name);
+                            tw.WriteLine(" InterfaceType: " + ni.NetworkInterfaceType);
+                            tw.WriteLine(" IsInterfaceOperational: " + NetworkConfigHelper.IsInterfaceOperational(ni).ToString());
+                            tw.WriteLine(" SupportIPv4: " + ni.Supports(NetworkInterfaceComponent.IPv4).ToString());
+                            tw.WriteLine(" SupportIPv6: " + ni.Supports(NetworkInterfaceComponent.IPv6).ToString());
+
+                            IPInterfaceProperties ip = ni.GetIPProperties();
+                            if (ip != null)
+                            {
+                                tw.WriteLine(" UnicastAddresses: " + string.Join(", ", ip.UnicastAddresses.Select(i => i.Address).ToList()));
+                                tw.WriteLine(" DhcpServerAddresses: " + string.Join(", ", ip.DhcpServerAddresses));
+                                tw.WriteLine(" DnsAddresses: " + string.Join(", ", ip.DnsAddresses));
+                                tw.WriteLine(" GatewayAddresses: " + string.Join(", ", ip.GatewayAddresses.Select(i => i.Address).ToList()));
+                            }
                         }
                     }
-                }
-                catch
-                {
-                    tw.WriteLine("*** Error obtaining network config ***");
-                }
-                tw.WriteLine("*** End of network config ***");
-
-                // Get everything inside Config folder, so no need to save settings or settings.val
-                System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(System.IO.Path.GetDirectoryName(Constants.SETTINGS_FULL_PATH));
-                if (dir.Exists)
-                {
-                    // Every top-level file in the Config folder is copied, including the ".val"
-                    // file written by HasWriteAccess. Subfolders are not read.
-                    foreach (System.IO.FileInfo f in dir.GetFiles(@"*.*", System.IO.SearchOption.TopDirectoryOnly))
+                    catch
                     {
-                        tw.WriteLine("*** File: " + f.FullName + " ***");
-                        System.IO.TextReader tr = new System.IO.StreamReader(f.FullName);
-                        while ((line = tr.ReadLine()) != null)
-                        {
-                            tw.WriteLine(line);
-                        }
-                        tr.Close();
-                        tr.Dispose();
-                        tw.WriteLine("*** End of File: " + f.FullName + " ***");
+                        tw.WriteLine("*** Error obtaining network config ***");
                     }
-                }
-                else
-                {
-                    tw.WriteLine("*** Directory 'Config' does not exist ***");
-                }
+                    tw.WriteLine("*** End of network config ***");
 
-                // Reading through 'Log' folder
-                dir = new System.IO.DirectoryInfo(Constants.LOG_DIR);
-                if (dir.Exists)
-                {
-                    // Only top-level files ending in ".log" are copied from the Log folder.
-                    foreach (System.IO.FileInfo f in dir.GetFiles(@"*.log", System.IO.SearchOption.TopDirectoryOnly))
+                    // Get everything inside Config folder, so no need to save settings or settings.val
+                    System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(System.IO.Path.GetDirectoryName(Constants.SETTINGS_FULL_PATH));
+                    if (dir.Exists)
                     {
-                        tw.WriteLine("*** File: " + f.FullName + " ***");
-                        System.IO.TextReader tr = new System.IO.StreamReader(f.FullName);
-                        while ((line = tr.ReadLine()) != null)
+                        // Every top-level file in the Config folder is copied, including the ".val"
+                        // file written by HasWriteAccess. Subfolders are not read.
+                        foreach (System.IO.FileInfo f in dir.GetFiles(@"*.*", System.IO.SearchOption.TopDirectoryOnly))
                         {
-                            tw.WriteLine(line);
+                            tw.WriteLine("*** File: " + f.FullName + " ***");
+                            System.IO.TextReader tr = new System.IO.StreamReader(f.FullName);
+                            while ((line = tr.ReadLine()) != null)
+                            {
+                                tw.WriteLine(line);
+                            }
+                            tr.Close();
+                            tr.Dispose();
+                            tw.WriteLine("*** End of File: " + f.FullName + " ***");
                         }
-                        tr.Close();
-                        tr.Dispose();
-                        tw.WriteLine("*** End of File: " + f.FullName + " ***");
                     }
-                }
-                else
-                {
-                    tw.WriteLine("*** Directory 'Log' does not exist ***");
-                }
+                    else
+                    {
+                        tw.WriteLine("*** Directory 'Config' does not exist ***");
+                    }
 
-                tw.Flush();             // Ensure all data gets flushed to our output file
-                tw.Close();
-                tw.Dispose();
+                    // Reading through 'Log' folder
+                    dir = new System.IO.DirectoryInfo(Constants.LOG_DIR);
+                    if (dir.Exists)
+                    {
+                        // Only top-level files ending in ".log" are copied from the Log folder.
+                        foreach (System.IO.FileInfo f in dir.GetFiles(@"*.log", System.IO.SearchOption.TopDirectoryOnly))
+                        {
+                            tw.WriteLine("*** File: " + f.FullName + " ***");
+                            System.IO.TextReader tr = new System.IO.StreamReader(f.FullName);
+                            while ((line = tr.ReadLine()) != null)
+                            {
+                                tw.WriteLine(line);
+                            }
+                            tr.Close();
+                            tr.Dispose();
+                            tw.WriteLine("*** End of File: " + f.FullName + " ***");
+                        }
+                    }
+                    else
+                    {
+                        tw.WriteLine("*** Directory 'Log' does not exist ***");
+                    }
+
+                    tw.Flush();             // Ensure all data gets flushed to our output file
+                }
                 retVal = true;
             }
             catch (Exception ex)

@@ -112,24 +112,23 @@ namespace BellaVia.Common
                         System.IO.Directory.CreateDirectory(Constants.LOG_DIR);
                     }
 
-                    System.IO.TextWriter logWriter = new System.IO.StreamWriter(filePath, true);
-
-                    // The header and diagnostic info are written only on the first successful
-                    // flush of the process.
-                    if (firstLogEntry)
+                    using (System.IO.TextWriter logWriter = new System.IO.StreamWriter(filePath, true))
                     {
-                        logWriter.WriteLine("------------------------- Application Started -------------------------");
-                        logWriter.WriteLine(GenericMethods.SystemDiagnosticInfo);
-                        firstLogEntry = false;
-                    }
+                        // The header and diagnostic info are written only on the first successful
+                        // flush of the process.
+                        if (firstLogEntry)
+                        {
+                            logWriter.WriteLine("------------------------- Application Started -------------------------");
+                            logWriter.WriteLine(GenericMethods.SystemDiagnosticInfo);
+                            firstLogEntry = false;
+                        }
 
-                    logBuffer.ForEach(i => { logWriter.WriteLine(i); });
-                    // The buffer is cleared only after all lines are written; if writing fails,
-                    // the lines remain for the next flush.
-                    logBuffer.Clear();
-                    logWriter.Flush();
-                    logWriter.Close();
-                    logWriter.Dispose();
+                        logBuffer.ForEach(i => { logWriter.WriteLine(i); });
+                        logWriter.Flush();
+                        // The buffer is cleared only after all lines are written to the file; if
+                        // writing fails, the lines remain for the next flush.
+                        logBuffer.Clear();
+                    }
                 }
                 catch
                 {

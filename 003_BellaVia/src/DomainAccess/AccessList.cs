@@ -97,12 +97,13 @@ namespace BellaVia.DomainAccess
 			blockListSearchStrings.Clear();
 
 			string fullFilePath = GetListPath(UID);
+			TextReader tr = null;
 			try
 			{
 				// Load the list file lines into a list
 				if (new FileInfo(fullFilePath).Exists)
 				{
-					TextReader tr = new StreamReader(fullFilePath);
+					tr = new StreamReader(fullFilePath);
 					string line = tr.ReadLine();
 					string[] headerBlock = line.Split(';');
 					string lineOfText = "";
@@ -203,6 +204,11 @@ namespace BellaVia.DomainAccess
 				Logger.Log(LogLevel.ERROR, this, "LoadList", "Unable to load list file. Path=" + fullFilePath + ". Error: " + ee.ToString());
 				return false;
 			}
+			finally
+			{
+				if (tr != null)
+					tr.Dispose();
+			}
 		}
 
 		/// <summary>
@@ -214,40 +220,40 @@ namespace BellaVia.DomainAccess
 			string fullFilePath = Path.Combine(Constants.LISTS_DIR, UID + ".list");
 			try
 			{
-				TextWriter tw = new StreamWriter(fullFilePath, false);
-				tw.WriteLine("1;" + version); //Header
+				using (TextWriter tw = new StreamWriter(fullFilePath, false))
+				{
+					tw.WriteLine("1;" + version); //Header
 
-				//Block string list
-				blockListSearchStrings.OrderBy(i => i).ToList().ForEach(i =>
+					//Block string list
+					blockListSearchStrings.OrderBy(i => i).ToList().ForEach(i =>
+						{
+							tw.WriteLine((byte)RuleType.Block + ";" + (byte)RuleEncodingType.Search + ";" + i);
+						});
+					//Exemption string list
+					exemptionListSearchStrings.OrderBy(i => i).ToList().ForEach(i =>
 					{
-						tw.WriteLine((byte)RuleType.Block + ";" + (byte)RuleEncodingType.Search + ";" + i);
+						tw.WriteLine((byte)RuleType.Exemption + ";" + (byte)RuleEncodingType.Search + ";" + i);
 					});
-				//Exemption string list
-				exemptionListSearchStrings.OrderBy(i => i).ToList().ForEach(i =>
-				{
-					tw.WriteLine((byte)RuleType.Exemption + ";" + (byte)RuleEncodingType.Search + ";" + i);
-				});
 
-				//Block hash list
-				foreach (var item in blockListHashes)
-				{
-					foreach (var domHash in item.Value)
+					//Block hash list
+					foreach (var item in blockListHashes)
 					{
-						tw.WriteLine((byte)RuleType.Block + ";" + (byte)RuleEncodingType.Hash + ";" + item.Key + ";" + domHash);
+						foreach (var domHash in item.Value)
+						{
+							tw.WriteLine((byte)RuleType.Block + ";" + (byte)RuleEncodingType.Hash + ";" + item.Key + ";" + domHash);
+						}
 					}
-				}
-				//Exemption hash list
-				foreach (var item in exemptionListHashes)
-				{
-					foreach (var domHash in item.Value)
+					//Exemption hash list
+					foreach (var item in exemptionListHashes)
 					{
-						tw.WriteLine((byte)RuleType.Exemption + ";" + (byte)RuleEncodingType.Hash + ";" + item.Key + ";" + domHash);
+						foreach (var domHash in item.Value)
+						{
+							tw.WriteLine((byte)RuleType.Exemption + ";" + (byte)RuleEncodingType.Hash + ";" + item.Key + ";" + domHash);
+						}
 					}
-				}
 
-				tw.Flush();
-				tw.Close();
-				tw.Dispose();
+					tw.Flush();
+				}
 				Logger.Log(LogLevel.TRACE, this, "SaveList", "Successfully saved list file. Path=" + fullFilePath);
 				return true;
 			}
@@ -326,7 +332,12 @@ namespace BellaVia.DomainAccess
 					// Each hash is stored by label count minus one: "a.b.com" goes to index 2,
 					// "b.com" to 1 and "com" to 0. The salt prefix must match the one the hash
 					// rules were built with, or no hash rule can ever match.
-					lookupHashes[nodeBlockArray.Length - 1 - i] = Convert.ToBase64String(sha1.ComputeHash(System.Text.Encoding.ASCII.GetBytes(Constants.DOMAIN_HASH_KEY + domBlock)));
+					// The DNS server looks names up on several threads at once, and one hash object
+					// must not compute two hashes at the same time.
+					lock (sha1)
+					{
+						lookupHashes[nodeBlockArray.Length - 1 - i] = Convert.ToBase64String(sha1.ComputeHash(System.Text.Encoding.ASCII.GetBytes(Constants.DOMAIN_HASH_KEY + domBlock)));
+					}
 				}
 
 				//Exemption Check Step 1: by hash
@@ -375,7 +386,8 @@ namespace BellaVia.DomainAccess
 			bool postfix = searchString[searchString.Length - 1] == '*';
 			if (prefix && postfix)
 			{
-				return url.Contains(searchString.Substring(1, searchString.Length - 2));
+				// A lone "*" is both, and matches every name.
+				return url.Contains(searchString.Substring(1, Math.Max(0, searchString.Length - 2)));
 			}
 			if (!prefix && postfix)
 			{

@@ -55,7 +55,9 @@ namespace BellaVia.DomainAccess
 		{
 			Common.Logger.Log(Common.LogLevel.TRACE, this, "LoadAccessLists", "Loading access lists.");
 
-			accessLists.Clear();
+			// The lists are loaded aside and then put in place at once, so lookups on other
+			// threads go on with the old set until the new one is complete.
+			var newAccessLists = new List<AccessList>();
 
 			if (new DirectoryInfo(Common.Constants.LISTS_DIR).Exists)
 			{
@@ -64,9 +66,10 @@ namespace BellaVia.DomainAccess
 					var newAccessList = new AccessList(item);
 					if (item.Enabled)
 						if (newAccessList.LoadList())
-							accessLists.Add(newAccessList);
+							newAccessLists.Add(newAccessList);
 				}
 			}
+			accessLists = newAccessLists;
 
 			Common.Logger.Log(Common.LogLevel.TRACE, this, "LoadAccessLists", "Loaded " + accessLists.Count + " access lists.");
 		}

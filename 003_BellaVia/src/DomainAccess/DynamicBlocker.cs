@@ -52,7 +52,7 @@ namespace BellaVia.DomainAccess
 		{
 			var score = 0;
 
-			var dn = getRelevantLabels(url).ToLower();
+			var dn = getRelevantLabels(url.ToLower());
 
 			score += riskScoreDomainName(dn);
 			if ((score + MAX_SCORE_ONLINE_ZONE_TEST >= riskThreshold) && myDnsServer != null)
@@ -72,13 +72,13 @@ namespace BellaVia.DomainAccess
 			var infreqChars = bs.Count(i => infrequentChars.Contains(i));
 			var numericVal = getNumbersInText(bs);
 
-			if (highRiskTldsClass0.Any(i => domainToCheck.EndsWith(i)))
+			if (highRiskTldsClass0.Any(i => ("." + domainToCheck).EndsWith("." + i)))
 				rs += 5;
-			else if (highRiskTldsClass1.Any(i => domainToCheck.EndsWith(i)))
+			else if (highRiskTldsClass1.Any(i => ("." + domainToCheck).EndsWith("." + i)))
 				rs += 4;
-			else if (highRiskTldsClass2.Any(i => domainToCheck.EndsWith(i)))
+			else if (highRiskTldsClass2.Any(i => ("." + domainToCheck).EndsWith("." + i)))
 				rs += 3;
-			else if (highRiskTldsClass3.Any(i => domainToCheck.EndsWith(i)))
+			else if (highRiskTldsClass3.Any(i => ("." + domainToCheck).EndsWith("." + i)))
 				rs += 1;
 
 			if (dashes >= 4)

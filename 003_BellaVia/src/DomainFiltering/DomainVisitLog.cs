@@ -541,8 +541,11 @@ namespace BellaVia.DomainFiltering
                             }
                         }
                     }
-                    //Save the final portion. 
-                    allResults.Add(roundedTime, periodResults);
+                    //Save the final portion, if any row opened one.
+                    if (!roundedTime.Equals(DateTime.MinValue))
+                    {
+                        allResults.Add(roundedTime, periodResults);
+                    }
 
                     Logger.Debug("Obtained stats from db. Connection closed.");
                 }

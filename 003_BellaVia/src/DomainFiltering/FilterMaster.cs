@@ -50,9 +50,9 @@ namespace BellaVia.DomainFiltering
 
             if (filterAction.RuleAction == FilterRuleAction.Unspecified)
             {
-                // FirstOrDefault without AsOrdered does not guarantee that the earliest list in
-                // name order wins.
-                FilterResult result = filterLists.AsParallel().Select(i => i.GetFilterResult(nodeAddress)).FirstOrDefault(j => j.RuleAction.IsExplicitRuleAction());
+                // AsOrdered keeps the lists in name order, so the earliest list with an explicit
+                // action wins.
+                FilterResult result = filterLists.AsParallel().AsOrdered().Select(i => i.GetFilterResult(nodeAddress)).FirstOrDefault(j => j.RuleAction.IsExplicitRuleAction());
                 
                 if (result == null)
                 {
@@ -75,9 +75,10 @@ namespace BellaVia.DomainFiltering
         {
 
             Logger.Debug("Loading filter lists.");
-            // The list set is rebuilt from the files on disk on every call. The Synchronized
-            // attribute stops two reloads from interleaving.
-            filterLists.Clear();
+            // The list set is rebuilt from the files on disk on every call and put in place at
+            // the end, so lookups go on with the old set meanwhile. The Synchronized attribute
+            // stops two reloads from interleaving.
+            List<FilterList> newFilterLists = new List<FilterList>();
             DirectoryInfo listsDir = new DirectoryInfo(Constants.LISTS_DIR);
 
             if (listsDir.Exists && filterListSettings != null)
@@ -89,7 +90,7 @@ namespace BellaVia.DomainFiltering
                     FilterList fl = new FilterList(f);
                     if (fl.LoadList())
                     {
-                        if (filterLists.Count(i => i.ListID.Equals(fl.ListID)) > 0)
+                        if (newFilterLists.Count(i => i.ListID.Equals(fl.ListID)) > 0)
                         {
                             Logger.Error(string.Format("Failed to load filter list {0}. There is already a loaded list with the same ListID {1}.", fl.ListPath.FullName, fl.ListID));
                             continue;
@@ -101,7 +102,7 @@ namespace BellaVia.DomainFiltering
                             fl.Sensitivity = settings.Sensitivity;
                             fl.ListDefaultRuleAction = settings.DefaultRuleAction;
                             settings.FriendlyName = fl.FriendlyName; //Make it more current.  
-                            filterLists.Add(fl);
+                            newFilterLists.Add(fl);
                             continue;
                         }
                         else if (settings == null)
@@ -112,7 +113,7 @@ namespace BellaVia.DomainFiltering
                             filterListSettings.Add(new FilterListSettings(fl.ListID, fl.ListDefaultEnabled, 1, fl.ListDefaultRuleAction, fl.FriendlyName));
                             Logger.Info(string.Format("New filter list found and loaded {0}. Default settings for this list are added to config.", fl.ListPath.FullName));
                             if (fl.ListDefaultEnabled)
-                                filterLists.Add(fl);
+                                newFilterLists.Add(fl);
                         }
                     }
                     else
@@ -133,12 +134,13 @@ namespace BellaVia.DomainFiltering
                     Logger.Error(string.Format("Failed to load user's filter list {0}.", myList.ListPath.FullName));
                 }
 
-                Logger.Info(string.Format("Loaded {0} managed filter lists.", filterLists.Count));
+                Logger.Info(string.Format("Loaded {0} managed filter lists.", newFilterLists.Count));
             }
             else
             {
                 Logger.Error("Failed to load filter lists. Directory does not exist or filterListSettings was null.");
             }
+            filterLists = newFilterLists;
         }
 
     }

@@ -22,7 +22,11 @@ namespace BellaVia.IPC
 			{
 				Logger.Log(LogLevel.TRACE, this, "Start", "Starting IPC Connection.");
 
-				var binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+				// A channel that failed is given up before its replacement is made.
+				if (RalnotoServiceChannel != null)
+					((ICommunicationObject)RalnotoServiceChannel).Abort();
+
+				var binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
 				var endpoint = new EndpointAddress(IPCServerController.PIPE_ADDRESS);
 
 				RalnotoServiceChannel = ChannelFactory<IIPCServiceContract>.CreateChannel(binding, endpoint);

@@ -15,7 +15,7 @@ namespace BellaVia.IPC
 			{
 				Logger.Log(LogLevel.TRACE, this, "Start", "Starting IPC Server.");
 				serviceHost = new ServiceHost(isc);
-				var binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+				var binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
 				serviceHost.AddServiceEndpoint(typeof(IIPCServiceContract), binding, IPCServerController.PIPE_ADDRESS);
 				serviceHost.Open();
 				Logger.Log(LogLevel.INFO, this, "Start", "Started IPC Server.");

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace BellaVia.Net.Dns
 {
@@ -203,7 +204,7 @@ namespace BellaVia.Net.Dns
 
                 // Whether this query is timed depends on its TransactionID and the current
                 // interval, so only some queries pay the cost of a Stopwatch.
-                bool performMeasurements = query.TransactionID % measurePerformanceEveryQueries == 0;
+                bool performMeasurements = query != null && query.TransactionID % measurePerformanceEveryQueries == 0;
 
                 addQueriesReceived();
 
@@ -259,7 +260,7 @@ namespace BellaVia.Net.Dns
                             addQueriesAnswered();
 
                             // Any upstream answer, NxDomain included, ends a run of failures.
-                            failedConsecutiveQueries = 0;
+                            Interlocked.Exchange(ref failedConsecutiveQueries, 0);
 
                             // The upstream answer carries its own ID. The client's ID is copied in
                             // so the client can match the response to its request.
@@ -277,7 +278,7 @@ namespace BellaVia.Net.Dns
                             // SetUpstreamResolvers resets it.
                             if (!excessFailedQueriesEventFired)
                             {
-                                failedConsecutiveQueries += 1;
+                                Interlocked.Increment(ref failedConsecutiveQueries);
                             }
 
                             Logger.Log(LogLevel.TRACE, this, "ProcessQuery",
@@ -321,11 +322,11 @@ namespace BellaVia.Net.Dns
                 {
                     Logger.Log(LogLevel.WARN, this, "ProcessQuery", "Illegal query format or contents. Query dropped. FailedQueries: " + failedConsecutiveQueries);
 
-                    // Send server failure response
-                    query.IsQuery = false;
-                    query.ReturnCode = ReturnCode.ServerFailure;
+                    // Send server failure response, also for a message that is no DnsMessage
+                    e.Query.IsQuery = false;
+                    e.Query.ReturnCode = ReturnCode.ServerFailure;
 
-                    e.Response = query;
+                    e.Response = e.Query;
                 }
             }
             catch (Exception ex)
@@ -400,7 +401,7 @@ namespace BellaVia.Net.Dns
 
                     if (responseMessage != null)
                     {
-                        addRecursiveLookupTimeSample(recursiveWatch.ElapsedTicks);
+                        addRecursiveLookupTimeSample(recursiveWatch.Elapsed.Ticks);
                     }
                 }
                 else
@@ -471,7 +472,7 @@ namespace BellaVia.Net.Dns
                 else if (!excessFailedQueriesEventFired)
                 {
                     Logger.Log(LogLevel.TRACE, this, "DoMaintenance", "Maintenance skipped, upstream resolver is dead.");
-                    failedConsecutiveQueries += 1;
+                    Interlocked.Increment(ref failedConsecutiveQueries);
                 }
             }
             else
