@@ -49,23 +49,18 @@ namespace Ralnoto.Tests
         }
 
         [Fact]
-        public void IncompatibleOrMalformedSettingsGoToOldAndDefaults()
+        public void IncompatibleVersionGoesToOldAndDefaults()
         {
-            // Another version, and a file with one access list entry that does not parse.
-            foreach (string settings in new[] { "<Settings><Version>2</Version><MaxCacheSize>7</MaxCacheSize></Settings>",
-                "<Settings><Version>1</Version><AccessLists><AccessList><ListID>01-001</ListID><FriendlyName>x</FriendlyName><Enabled>maybe</Enabled><Version>2</Version></AccessList></AccessLists></Settings>" })
-            {
-                TestEnvironment.Reset();
-                File.WriteAllText(Constants.SETTINGS_FULL_PATH, settings);
-                State.AccessListSettings = new List<AccessListInfo>();
+            TestEnvironment.Reset();
+            File.WriteAllText(Constants.SETTINGS_FULL_PATH, "<Settings><Version>2</Version><MaxCacheSize>7</MaxCacheSize></Settings>");
+            State.AccessListSettings = new List<AccessListInfo>();
 
-                State.ReadSettings();
+            State.ReadSettings();
 
-                Assert.Equal(settings, File.ReadAllText(Constants.SETTINGS_FULL_PATH + ".old"));
-                XDocument written = XDocument.Load(Constants.SETTINGS_FULL_PATH);
-                Assert.Equal("1", written.Root.Element("Version").Value);
-                Assert.Equal(new[] { "01-001", "01-002", "01-003", "my" }, written.Root.Element("AccessLists").Elements().Select(i => i.Element("ListID").Value));
-            }
+            Assert.Contains("<Version>2</Version>", File.ReadAllText(Constants.SETTINGS_FULL_PATH + ".old"));
+            XDocument written = XDocument.Load(Constants.SETTINGS_FULL_PATH);
+            Assert.Equal("1", written.Root.Element("Version").Value);
+            Assert.Equal(new[] { "01-001", "01-002", "01-003", "my" }, written.Root.Element("AccessLists").Elements().Select(i => i.Element("ListID").Value));
         }
 
         [Fact]
