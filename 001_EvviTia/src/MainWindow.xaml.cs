@@ -201,7 +201,7 @@ namespace EvviTia
 
                 // Resolvers are listed only while protection is running; every other state shows
                 // "-".
-                if (protectionState == BellaVia.Common.OperationalState.Running)
+                if (protectionState == BellaVia.Common.OperationalState.Operational)
                 {
                     List<IPAddress> dnsServers = ralnotoService.GetCurrentDnsServers();
                     // With more than two servers, only the first two are listed. Five servers show
@@ -228,7 +228,7 @@ namespace EvviTia
                 }
 
                 // Show protection status information
-                if (protectionState == BellaVia.Common.OperationalState.Running)
+                if (protectionState == BellaVia.Common.OperationalState.Operational)
                 {
                     imgStatusOk.Visibility = Visibility.Visible;
                     imgStatusFail.Visibility = Visibility.Hidden;
@@ -242,7 +242,7 @@ namespace EvviTia
                     lblStatusProtection.Content = "Waiting for network";
                     lblStatusProtection.Foreground = (Brush)new BrushConverter().ConvertFromString("#FF494949");
                 }
-                else if (protectionState == BellaVia.Common.OperationalState.Suspended)
+                else if (protectionState == BellaVia.Common.OperationalState.Disabled)
                 {
                     imgStatusOk.Visibility = Visibility.Hidden;
                     imgStatusFail.Visibility = Visibility.Visible;
@@ -417,7 +417,7 @@ namespace EvviTia
             BellaVia.Common.DynamicBlockerSensitivityThreshold threshold = ralnotoService.DynamicBlockerSensitivity;
             // When dynamic blocking is disabled, the slider is left untouched and keeps whatever
             // value it had before.
-            if (threshold != BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingDisabled)
+            if (threshold != BellaVia.Common.DynamicBlockerSensitivityThreshold.Disabled)
             {
                 chkSettingsDynamicBlocking.IsChecked = true;
                 // Pins the stored threshold into the slider's range (4 to 6 in the XAML). A value
@@ -800,7 +800,7 @@ namespace EvviTia
 
                 // Read settings from the GUI
                 ralnotoService.ProtectionEnabled = (bool)chkSettingsProtection.IsChecked;
-                BellaVia.Common.DynamicBlockerSensitivityThreshold dynamicBlockerSensitivity = BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingDisabled;
+                BellaVia.Common.DynamicBlockerSensitivityThreshold dynamicBlockerSensitivity = BellaVia.Common.DynamicBlockerSensitivityThreshold.Disabled;
                 if ((bool)chkSettingsDynamicBlocking.IsChecked)
                 {
                     dynamicBlockerSensitivity = getTranslatedSensitivityLevelValue((int)sldSettingsDynamicBlocking.Value);
@@ -1162,11 +1162,11 @@ namespace EvviTia
         {
             switch (sliderValue)
             {
-                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingLow:
+                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.Low:
                     return "Low";
-                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingModerate:
+                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.Moderate:
                     return "Moderate";
-                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingHigh:
+                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.High:
                     return "High";
                 default:
                     return "Disabled";
@@ -1180,14 +1180,14 @@ namespace EvviTia
         {
             switch (sliderValue)
             {
-                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingLow:
-                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingLow;
-                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingModerate:
-                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingModerate;
-                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingHigh:
-                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingHigh;
+                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.Low:
+                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.Low;
+                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.Moderate:
+                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.Moderate;
+                case (int)BellaVia.Common.DynamicBlockerSensitivityThreshold.High:
+                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.High;
                 default:
-                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.DynamicBlockingDisabled;
+                    return BellaVia.Common.DynamicBlockerSensitivityThreshold.Disabled;
             }
         }
 

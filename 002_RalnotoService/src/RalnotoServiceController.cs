@@ -291,7 +291,7 @@ namespace RalnotoService
             if (State.ProtectionEnabled)
             {
                 //only restart interception if...
-                if (GetOperationalState() != OperationalState.Running               //ralnoto is not running yet
+                if (GetOperationalState() != OperationalState.Operational           //ralnoto is not running yet
                     || newResolversRequested                                        //new resolvers has been requested by an event
                     || NetworkConfigHelper.IsWaitingInterfaceNowWithDNS(interfacesWaitingForNetworkAfterInterception)) //a now active interface came with broken DNS config, so new resolvers must be got, e.g. VPN adapter occured and got DNS config set to 10.0.0.1
                 {
@@ -341,7 +341,7 @@ namespace RalnotoService
                 UpdateLists(false);
             }
 
-            if (GetOperationalState() == OperationalState.Running)
+            if (GetOperationalState() == OperationalState.Operational)
                 dnsServer.DoMaintenance(intervalSeconds);
 
             Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Maintenance executed. Component Status: IPCServerActive=" + ipcServerController.IsActive() + " IsDnsServerActive=" + dnsServer.IsServerActive() + " IsInterceptionActive=" + NetworkConfigHelper.IsInterceptionActive + " HasUpstreamResolver=" + dnsServer.HasUpstreamResolver());
@@ -502,17 +502,17 @@ namespace RalnotoService
         public OperationalState GetOperationalState()
         {
 
-            // Reports ShouldBeOn when protection is enabled but any part is down;
+            // Reports WaitingForNetwork when protection is enabled but any part is down;
             // ApplyNetworkConfig uses this to trigger a restart.
             if (State.ProtectionEnabled)
             {
                 if (dnsServer.IsServerActive() && dnsServer.HasUpstreamResolver() && NetworkConfigHelper.IsInterceptionActive)
-                    return OperationalState.Running;
+                    return OperationalState.Operational;
                 else
-                    return OperationalState.ShouldBeOn;
+                    return OperationalState.WaitingForNetwork;
             }
 
-            return OperationalState.Off;
+            return OperationalState.Disabled;
         }
 
         public void ReloadAccessLists()

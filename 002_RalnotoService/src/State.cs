@@ -22,7 +22,7 @@ namespace RalnotoService
         private static List<AccessListInfo> accessListSettings = new List<AccessListInfo>();
         private static bool autoUpdateLists = true;
         private static LogLevel minimumLogLevel = LogLevel.INFO;
-        private static DynamicBlockerSensitivityThreshold dynamicBlockerSensitivity = DynamicBlockerSensitivityThreshold.OFF;
+        private static DynamicBlockerSensitivityThreshold dynamicBlockerSensitivity = DynamicBlockerSensitivityThreshold.Disabled;
         /// <summary>
         /// The update timestamps start at the moment the class is first touched, so a check is due
         /// immediately unless the settings file supplies other values.

@@ -32,7 +32,7 @@ namespace Ralnoto.Tests
             controller.ApplyNetworkConfig();
             try
             {
-                Assert.Equal(OperationalState.Running, controller.GetOperationalState());
+                Assert.Equal(OperationalState.Operational, controller.GetOperationalState());
                 Assert.Contains(File.ReadAllLines(TestEnvironment.NetshState), i => i.EndsWith("\tipv4\tstatic\t127.0.0.1"));
                 Assert.Equal(new[] { TestEnvironment.Upstream }, controller.GetCurrentDnsServers());
 
@@ -178,7 +178,7 @@ namespace Ralnoto.Tests
 
                 controller.SetDefaultUpstreamServers(new List<IPAddress> { TestEnvironment.Upstream, TestEnvironment.Silent });
                 controller.SetProtectionEnabled(false);
-                Assert.Equal(OperationalState.Off, controller.GetOperationalState());
+                Assert.Equal(OperationalState.Disabled, controller.GetOperationalState());
                 Assert.Equal(5, controller.GetTotalReceivedRequests());
 
                 controller.ResetStats();

@@ -13,8 +13,7 @@ namespace BellaVia.Common
     public enum RuleEncodingType
     { 
         SearchString = 0,
-        Hash,
-        Search = SearchString
+        Hash
     }
 
     public enum UpdateTrack
@@ -27,11 +26,7 @@ namespace BellaVia.Common
     {
         Disabled = 0,
         WaitingForNetwork,
-        Operational,
-        Running = Operational,
-        ShouldBeOn = WaitingForNetwork,
-        Off = Disabled,
-        Suspended = Disabled
+        Operational
     }
 
     public enum LogLevel

@@ -32,12 +32,7 @@ namespace BellaVia.Common
         /// </summary>
         High = 4,
         Moderate = 5,
-        Low = 6,
-        OFF = Disabled,
-        DynamicBlockingDisabled = Disabled,
-        DynamicBlockingHigh = High,
-        DynamicBlockingModerate = Moderate,
-        DynamicBlockingLow = Low
+        Low = 6
     }
 
     public class LookupResult

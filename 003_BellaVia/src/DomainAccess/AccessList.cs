@@ -141,7 +141,7 @@ namespace BellaVia.DomainAccess
 									// writes the type and encoding (as byte values).
 									RuleType ruleType = (RuleType)Enum.Parse(typeof(RuleType), data[0]);
 									RuleEncodingType encodingType = (RuleEncodingType)Enum.Parse(typeof(RuleEncodingType), data[1]);
-									if (encodingType == RuleEncodingType.Search)
+									if (encodingType == RuleEncodingType.SearchString)
 									{
 										// Search rules need exactly three fields, so a search
 										// string that contains ';' is ignored.
@@ -227,12 +227,12 @@ namespace BellaVia.DomainAccess
 					//Block string list
 					blockListSearchStrings.OrderBy(i => i).ToList().ForEach(i =>
 						{
-							tw.WriteLine((byte)RuleType.Block + ";" + (byte)RuleEncodingType.Search + ";" + i);
+							tw.WriteLine((byte)RuleType.Block + ";" + (byte)RuleEncodingType.SearchString + ";" + i);
 						});
 					//Exemption string list
 					exemptionListSearchStrings.OrderBy(i => i).ToList().ForEach(i =>
 					{
-						tw.WriteLine((byte)RuleType.Exemption + ";" + (byte)RuleEncodingType.Search + ";" + i);
+						tw.WriteLine((byte)RuleType.Exemption + ";" + (byte)RuleEncodingType.SearchString + ";" + i);
 					});
 
 					//Block hash list
