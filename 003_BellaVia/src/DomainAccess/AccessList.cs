@@ -109,7 +109,7 @@ namespace BellaVia.DomainAccess
 					string lineOfText = "";
 
 					//Check list version
-					if (line.Length < 3 || headerBlock[0][0] != '1')
+					if (line.Length < 3 || headerBlock[0][0] != Constants.LIST_FILE_LAYOUT_VERSION_SUPPORTED)
 					{
 						tr.Dispose();
 						Logger.Log(LogLevel.ERROR, this, "LoadList", "Failed to load list file. Header too small. Path=" + fullFilePath);
@@ -222,7 +222,7 @@ namespace BellaVia.DomainAccess
 			{
 				using (TextWriter tw = new StreamWriter(fullFilePath, false))
 				{
-					tw.WriteLine("1;" + version); //Header
+					tw.WriteLine(Constants.LIST_FILE_LAYOUT_VERSION_SUPPORTED + ";" + version); //Header
 
 					//Block string list
 					blockListSearchStrings.OrderBy(i => i).ToList().ForEach(i =>

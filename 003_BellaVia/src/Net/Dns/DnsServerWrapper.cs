@@ -363,7 +363,7 @@ namespace BellaVia.Net.Dns
                 processedDomainLookups.AddFirst(result);
 
                 // Clip if growing too big
-                while (processedDomainLookups.Count > 50)
+                while (processedDomainLookups.Count > Constants.MAX_PROCESSED_DOMAIN_LOOKUP_HISTORY)
                 {
                     processedDomainLookups.RemoveLast();
                 }
@@ -423,7 +423,7 @@ namespace BellaVia.Net.Dns
         {
             // Copies the list under the lock, so callers get a snapshot that later queries cannot
             // change.
-            return processedDomainLookups.Take(50).ToList();
+            return processedDomainLookups.Take(Constants.MAX_PROCESSED_DOMAIN_LOOKUP_HISTORY).ToList();
         }
 
         private BlockingResult isHostBlocked(DnsQuestion question, bool performMeasurements)
