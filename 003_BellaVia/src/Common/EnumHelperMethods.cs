@@ -13,8 +13,8 @@ namespace BellaVia.Common {
 		/// Default and NotListed are not explicit, so a list's default action can never be set to
 		/// either.
 		/// </summary>
-		public static bool IsExplicitRuleAction (this FilterRuleAction s1) {
-			switch (s1) {
+		public static bool IsExplicitRuleAction (this FilterRuleAction action) {
+			switch (action) {
 				case FilterRuleAction.Block:
 				case FilterRuleAction.BlockAndNotify:
 				case FilterRuleAction.Exempt:

@@ -414,7 +414,7 @@ namespace BellaVia.Common
             // A null argument throws here and is not caught. Any name shorter than 2 characters
             // fails. IP address literals fail too, because CheckHostName reports them as IPv4 or
             // IPv6 and not as Dns.
-            return domainName.Length < 2 ? false : Uri.CheckHostName(domainName) == UriHostNameType.Dns ? true : false;
+            return domainName.Length >= 2 && Uri.CheckHostName(domainName) == UriHostNameType.Dns;
         }
 
         /// <summary>
@@ -437,7 +437,7 @@ namespace BellaVia.Common
                 // This is compared with BuildNumber, which already has the fixed offset removed,
                 // so the published number must use that same offset. Lookup failures end in the
                 // catch and also report no update.
-                return buildVersion > BuildNumber ? true : false;
+                return buildVersion > BuildNumber;
             }
             catch (Exception ex)
             {

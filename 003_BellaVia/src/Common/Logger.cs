@@ -106,7 +106,7 @@ namespace BellaVia.Common
                 try
                 {
                     string filePath = Path.Combine(Constants.LOG_DIR, Logger.productName + ".log");
-                    FileInfo fi = new FileInfo(Path.Combine(Constants.LOG_DIR, Logger.productName + ".log"));
+                    FileInfo fi = new FileInfo(filePath);
                     if (!fi.Exists)
                     {
                         System.IO.Directory.CreateDirectory(Constants.LOG_DIR);

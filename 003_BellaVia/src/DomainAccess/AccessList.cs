@@ -20,10 +20,10 @@ namespace BellaVia.DomainAccess
 		private Dictionary<int, HashSet<string>> blockListHashes = new Dictionary<int, HashSet<string>>();
 		private HashSet<string> blockListSearchStrings = new HashSet<string>();
 
-		public AccessList(AccessListInfo alr)
+		public AccessList(AccessListInfo listInfo)
 		{
-			this.friendlyName = alr.FriendlyName;
-			this.UID = alr.ListID;
+			this.friendlyName = listInfo.FriendlyName;
+			this.UID = listInfo.ListID;
 			this.version = 0;
 			this.listBlockHit = 0;
 		}

@@ -52,12 +52,12 @@ namespace BellaVia.DomainAccess
 		{
 			var score = 0;
 
-			var dn = getRelevantLabels(url.ToLower());
+			var relevantLabels = getRelevantLabels(url.ToLower());
 
-			score += riskScoreDomainName(dn);
+			score += riskScoreDomainName(relevantLabels);
 			if ((score + MAX_SCORE_ONLINE_ZONE_TEST >= riskThreshold) && myDnsServer != null)
 			{
-				score += riskScoreOnlineZoneInfo(dn, myDnsServer);
+				score += riskScoreOnlineZoneInfo(relevantLabels, myDnsServer);
 			}
 
 			return score;
@@ -67,10 +67,10 @@ namespace BellaVia.DomainAccess
 		{
 			int rs = 0;
 
-			var bs = domainToCheck.Split('.').First();
-			var dashes = bs.Count(i => i == '-');
-			var infreqChars = bs.Count(i => infrequentChars.Contains(i));
-			var numericVal = getNumbersInText(bs);
+			var firstLabel = domainToCheck.Split('.').First();
+			var dashes = firstLabel.Count(i => i == '-');
+			var infreqChars = firstLabel.Count(i => infrequentChars.Contains(i));
+			var numericVal = getNumbersInText(firstLabel);
 
 			if (highRiskTldsClass0.Any(i => ("." + domainToCheck).EndsWith("." + i)))
 				rs += 5;
@@ -135,9 +135,9 @@ namespace BellaVia.DomainAccess
 		private int riskScoreOnlineZoneInfo(string domainToCheck, IPAddress myDnsServer)
 		{
 			int rs = 0;
-			DnsClient dnsc = new DnsClient(myDnsServer, 2000);
+			DnsClient dnsClient = new DnsClient(myDnsServer, 2000);
 
-			if (getMxRecords(domainToCheck, dnsc) == 0)
+			if (getMxRecords(domainToCheck, dnsClient) == 0)
 			{
 				rs += 2;
 			}
@@ -145,11 +145,11 @@ namespace BellaVia.DomainAccess
 			return rs;
 		}
 
-		private static int getMxRecords(string domainToCheck, DnsClient dnsc)
+		private static int getMxRecords(string domainToCheck, DnsClient dnsClient)
 		{
-			var m = dnsc.Resolve(domainToCheck, RecordType.Mx, RecordClass.INet);
-			if (m != null && m.ReturnCode != ReturnCode.NxDomain)
-				return m.AnswerRecords.Count;
+			var response = dnsClient.Resolve(domainToCheck, RecordType.Mx, RecordClass.INet);
+			if (response != null && response.ReturnCode != ReturnCode.NxDomain)
+				return response.AnswerRecords.Count;
 			else
 				return 0;
 		}
