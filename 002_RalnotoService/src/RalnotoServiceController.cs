@@ -94,7 +94,7 @@ namespace RalnotoService
                     disableInterception();
                     // Gives the adapters time to apply the restored settings before resolvers are
                     // read.
-                    Thread.Sleep(2000);
+                    Thread.Sleep(Constants.NETWORK_SETTLEMENT_DURATION);
                 }
             }
 
@@ -233,7 +233,7 @@ namespace RalnotoService
 
             // Restored adapter settings need time to take effect; reading resolvers earlier could
             // return this service's own address.
-            Thread.Sleep(2000);
+            Thread.Sleep(Constants.NETWORK_SETTLEMENT_DURATION);
 
             List<System.Net.IPAddress> newUpstreamResolvers = getUpstreamResolvers();
 
@@ -248,7 +248,7 @@ namespace RalnotoService
                 enableInterception();
                 // Waits for the adapters to settle before noting which ones still lack network
                 // DNS.
-                Thread.Sleep(2000);
+                Thread.Sleep(Constants.NETWORK_SETTLEMENT_DURATION);
                 interfacesWaitingForNetworkAfterInterception = NetworkConfigHelper.GetInterfacesWaitingForNetwork();
                 Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Enabled interception. " + interfacesWaitingForNetworkAfterInterception.Sum(i => i.Value.Count) + " Interface IPv4 + IPv6 stacks are still waiting for DNS config from network.");
             }

@@ -225,7 +225,7 @@ namespace RalnotoService
                 {
                     // Only format version 1 is understood. Any other value, or a missing Version
                     // element, falls through to the .old backup and a default rewrite.
-                    if (xdoc.Root.Element("Version").Value == 1.ToString())
+                    if (xdoc.Root.Element("Version").Value == Constants.SETTINGS_FILE_LAYOUT_VERSION.ToString())
                     {
                         // Timestamps are stored as seconds since Constants.OFFSET_DATETIME. For
                         // example, 3600 becomes OFFSET_DATETIME plus one hour. A missing or
@@ -350,7 +350,7 @@ namespace RalnotoService
                     new XComment("Ralnoto Settings File - DO NOT MODIFY"));
                 xdoc.Add(
                 new XElement("Settings",
-                    new XElement("Version", 1),
+                    new XElement("Version", Constants.SETTINGS_FILE_LAYOUT_VERSION),
                     new XElement("LastStatsReset", (lastStatsReset - Constants.OFFSET_DATETIME).TotalSeconds.ToString("0", Format.DefaultFormatProvider)),
                     new XElement("QueriesReceivedTotal", queriesReceivedTotal),
                     new XElement("QueriesAnsweredTotal", queriesAnsweredTotal),
