@@ -61,7 +61,7 @@ namespace RalnotoService
             }
             catch (System.Exception ex)
             {
-                BellaVia.Common.Logger.Log(BellaVia.Common.LogLevel.ERROR, this, "maintenanceTimedEvent", "Error while executing maintenance. Error: " + ex.ToString());
+                Logger.Log(LogLevel.ERROR, this, "maintenanceTimedEvent", "Error while executing maintenance. Error: " + ex.ToString());
             }
         }
 

@@ -196,12 +196,12 @@ namespace RalnotoService
             {
                 if (State.FirstRunAccepted)
                 {
-                    int interfacesRestored = NetworkConfigHelper.OverwriteDnsServer(upstreamResolvers);
+                    int interfacesOverwritten = NetworkConfigHelper.OverwriteDnsServer(upstreamResolvers);
                     // The Windows cache is flushed only when some adapter changed, which avoids
                     // needless flushes.
-                    if (interfacesRestored > 0)
+                    if (interfacesOverwritten > 0)
                         NetworkConfigHelper.FlushWindowsDNSCache();
-                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Intercepting on " + interfacesRestored + " (more) interfaces.");
+                    Logger.Log(LogLevel.DEBUG, this, MethodBase.GetCurrentMethod().Name, "Intercepting on " + interfacesOverwritten + " (more) interfaces.");
                 }
             }
             else

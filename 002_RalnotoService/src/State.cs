@@ -166,11 +166,11 @@ namespace RalnotoService
             // Entry point at service start. A missing file means a first run; an existing file is
             // read and then repaired.
             Logger.Log(LogLevel.TRACE, "State", "InitSettings", "Settings path: " + Constants.SETTINGS_FULL_PATH);
-            FileInfo temp = new FileInfo(Constants.SETTINGS_FULL_PATH);
+            FileInfo settingsFile = new FileInfo(Constants.SETTINGS_FULL_PATH);
             bool isFirstRun = false;
             // The file's existence alone decides first run. Whether it can be parsed plays no part
             // in that decision.
-            if (!temp.Exists)
+            if (!settingsFile.Exists)
             {
                 InitiateFirstState();
                 isFirstRun = true;
@@ -285,8 +285,8 @@ namespace RalnotoService
                         // does not stop the load.
                         try
                         {
-                            FileInfo temp = new FileInfo(Constants.SETTINGS_FULL_PATH);
-                            temp.CopyTo(temp.FullName + ".bak", true);
+                            FileInfo settingsFile = new FileInfo(Constants.SETTINGS_FULL_PATH);
+                            settingsFile.CopyTo(settingsFile.FullName + ".bak", true);
                         }
                         catch (Exception e)
                         {
@@ -311,10 +311,10 @@ namespace RalnotoService
             }
             try
             {
-                FileInfo temp = new FileInfo(Constants.SETTINGS_FULL_PATH);
+                FileInfo settingsFile = new FileInfo(Constants.SETTINGS_FULL_PATH);
                 // The .old file is overwritten each time and keeps the unreadable file before
                 // InitiateFirstState replaces it.
-                temp.CopyTo(temp.FullName + ".old", true);
+                settingsFile.CopyTo(settingsFile.FullName + ".old", true);
             }
             catch (Exception e)
             {
