@@ -60,9 +60,9 @@ namespace EvviTia
                             // Exemptions are read first on purpose. A search string found in both
                             // lists shows only once, as "Never Block", because the block loop
                             // below skips strings already present.
-                            foreach (string str0 in this.myAccessList.ExemptionListSearchStrings)
+                            foreach (string searchString in this.myAccessList.ExemptionListSearchStrings)
                             {
-                                MyDomainListItem item = MyDomainListItem.Parse(str0, false);
+                                MyDomainListItem item = MyDomainListItem.Parse(searchString, false);
                                 item.SortOrder = 0;
                                 this.domainListing.Add(item);
                             }
@@ -103,8 +103,8 @@ namespace EvviTia
                                     item.SearchString = kv.Key;
                                     // TLD rows alone offer "Not Specified". saveChanges drops rows
                                     // with that action, so leaving it selected stores nothing.
-                                    item.ActionOptions = new List<string>() { "Block All", "Never Block", "Not Specified" };
-                                    item.SelectedAction = "Not Specified";
+                                    item.ActionOptions = new List<string>() { MyDomainListItem.ActionAlwaysBlock, MyDomainListItem.ActionNeverBlock, MyDomainListItem.ActionNotSpecified };
+                                    item.SelectedAction = MyDomainListItem.ActionNotSpecified;
                                     item.SortOrder = 2;
                                     this.domainListing.Add(item);
                                 }
@@ -122,8 +122,8 @@ namespace EvviTia
                                     var item = new MyDomainListItem();
                                     item.DisplayDomain = kv.Value + " (" + kv.Key + ")";
                                     item.SearchString = kv.Key;
-                                    item.ActionOptions = new List<string>() { "Block All", "Never Block", "Not Specified" };
-                                    item.SelectedAction = "Not Specified";
+                                    item.ActionOptions = new List<string>() { MyDomainListItem.ActionAlwaysBlock, MyDomainListItem.ActionNeverBlock, MyDomainListItem.ActionNotSpecified };
+                                    item.SelectedAction = MyDomainListItem.ActionNotSpecified;
                                     item.SortOrder = 3;
                                     this.domainListing.Add(item);
                                 }
@@ -212,7 +212,7 @@ namespace EvviTia
                                     {
                                         // Lower-casing makes the duplicate check below match entries
                                         // from the file regardless of case.
-                                        line = line.ToLower().Trim().ToLower();
+                                        line = line.ToLower().Trim();
                                         // A line holding "#" anywhere is skipped whole, so a mapping
                                         // followed by a trailing comment is not imported. Lines of two
                                         // characters or fewer are also skipped.
@@ -223,8 +223,8 @@ namespace EvviTia
                                             // "*example.com".
                                             newItem.SearchString = "*" + line;
                                             newItem.DisplayDomain = MyDomainListItem.GetFriendlySearchStringDescription(newItem.SearchString);
-                                            newItem.SelectedAction = "Block All";
-                                            newItem.ActionOptions = new List<string>() { "Block All", "Never Block" };
+                                            newItem.SelectedAction = MyDomainListItem.ActionAlwaysBlock;
+                                            newItem.ActionOptions = new List<string>() { MyDomainListItem.ActionAlwaysBlock, MyDomainListItem.ActionNeverBlock };
                                             newItem.SortOrder = 1;
                                             // Skips a domain already listed under any action or TLD
                                             // row. addedHosts counts only the rows actually added, so
@@ -330,8 +330,8 @@ namespace EvviTia
         {
             MyDomainListItem newItem = new MyDomainListItem();
             newItem.SearchString = "";
-            newItem.SelectedAction = "Block All";
-            newItem.ActionOptions = new List<string>() { "Block All", "Never Block" };
+            newItem.SelectedAction = MyDomainListItem.ActionAlwaysBlock;
+            newItem.ActionOptions = new List<string>() { MyDomainListItem.ActionAlwaysBlock, MyDomainListItem.ActionNeverBlock };
             var win = new frmAccessListItem(newItem);
             win.Owner = this;
             win.ShowDialog();
@@ -343,7 +343,7 @@ namespace EvviTia
                     newItem.DisplayDomain = MyDomainListItem.GetFriendlySearchStringDescription(newItem.SearchString);
                     // Places the new row in the never-block or block group to match the chosen
                     // action.
-                    newItem.SortOrder = newItem.SelectedAction == "Block All" ? 1 : 0;
+                    newItem.SortOrder = newItem.SelectedAction == MyDomainListItem.ActionAlwaysBlock ? 1 : 0;
                     this.domainListing.Add(newItem);
                     this.changed = true;
                     Logger.Log(LogLevel.INFO, this, "cmdAdd_Click", "Added '" + newItem.DisplayDomain + "' (" + newItem.SelectedAction + ") entry to My Custom Domain list.");
@@ -476,16 +476,16 @@ namespace EvviTia
                 this.myAccessList.BlockListSearchStrings.Clear();
                 // Membership follows the selected action, not SortOrder. A block entry switched to
                 // "Never Block" in its combo box is saved as an exemption.
-                this.domainListing.Where(i => i.SelectedAction.Equals("Never Block") || i.SelectedAction.Equals("Block All")).ToList().ForEach(
+                this.domainListing.Where(i => i.SelectedAction.Equals(MyDomainListItem.ActionNeverBlock) || i.SelectedAction.Equals(MyDomainListItem.ActionAlwaysBlock)).ToList().ForEach(
                     delegate(MyDomainListItem j)
                     {
-                        if (j.SelectedAction.Equals("Never Block"))
+                        if (j.SelectedAction.Equals(MyDomainListItem.ActionNeverBlock))
                         {
                             this.myAccessList.ExemptionListSearchStrings.Add(j.SearchString);
                         }
                         else
                         {
-                            if (j.SelectedAction.Equals("Block All"))
+                            if (j.SelectedAction.Equals(MyDomainListItem.ActionAlwaysBlock))
                             {
                                 this.myAccessList.BlockListSearchStrings.Add(j.SearchString);
                             }
