@@ -63,7 +63,7 @@ namespace EvviTia
                 {
                     // Polls the service once a second, up to 20 times, so the window waits roughly
                     // 20 s at most before deciding the service is not ready.
-                    int tries = 20;
+                    int tries = BellaVia.Common.Constants.WAIT_FOR_INIT_SERVICE_DURATION_SEC;
                     while (tries > 0 && !ralnotoService.IsInitialized())
                     {
                         tries--;
@@ -163,7 +163,7 @@ namespace EvviTia
             try
             {
                 updateLiveServiceStatus();
-                loadLiveBlockedVisits(false);
+                loadLiveDomainLookups(false);
             }
             catch (Exception exception)
             {
@@ -373,7 +373,7 @@ namespace EvviTia
             }));
         }
 
-        private void loadLiveBlockedVisits(bool forceUnselect)
+        private void loadLiveDomainLookups(bool forceUnselect)
         {
             this.Dispatcher.Invoke(new Action(delegate() 
             {
@@ -581,7 +581,7 @@ namespace EvviTia
 
                 // Update stats
                 updateLiveServiceStatus();
-                loadLiveBlockedVisits(false);
+                loadLiveDomainLookups(false);
             }).ContinueWith(result =>
             {
                 pgbLoading.Visibility = Visibility.Hidden;
@@ -1217,7 +1217,7 @@ namespace EvviTia
         private void cmdRefreshDomainLookups_Click(object sender, RoutedEventArgs e)
         {
             // Update listview
-            loadLiveBlockedVisits(true);
+            loadLiveDomainLookups(true);
         }
 
         private void mnuViewChangeLog_Click(object sender, RoutedEventArgs e)
